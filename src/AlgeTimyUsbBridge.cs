@@ -238,3 +238,5 @@ internal sealed class AlgeTimyUsbBridge : IDisposable
     private static string GetStringProperty<TEventArgs>(TEventArgs args, string propertyName) =>
         args?.GetType().GetProperty(propertyName)?.GetValue(args)?.ToString() ?? "";
 }
+
+internal sealed record AlgeTimyUsbDevice(int Id, string Name);

@@ -311,21 +311,27 @@ internal sealed partial class MainForm : Form
         // The demo offsets are seconds after green. Lane 1 reacts in 0.084 and finishes at 9.01,
         // while Lane 2 reacts in 0.121 and finishes at 9.16, so Lane 1 should come out ahead.
         var green = _lane1.GreenTime ?? DateTime.Now.TimeOfDay;
-        ApplyImpulse(new TimingImpulse(Selected("reaction1"), green.Add(TimeSpan.FromSeconds(0.084)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("reaction2"), green.Add(TimeSpan.FromSeconds(0.121)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("sixty1"), green.Add(TimeSpan.FromSeconds(1.41)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("sixty2"), green.Add(TimeSpan.FromSeconds(1.48)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("threeThirty1"), green.Add(TimeSpan.FromSeconds(3.92)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("threeThirty2"), green.Add(TimeSpan.FromSeconds(4.02)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("eighth1"), green.Add(TimeSpan.FromSeconds(5.9)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("eighth2"), green.Add(TimeSpan.FromSeconds(6.0)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("thousand1"), green.Add(TimeSpan.FromSeconds(7.4)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("thousand2"), green.Add(TimeSpan.FromSeconds(7.6)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("speed1"), green.Add(TimeSpan.FromSeconds(6.2)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("speed2"), green.Add(TimeSpan.FromSeconds(6.4)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("finish1"), green.Add(TimeSpan.FromSeconds(9.01)), "DEMO"), 1);
-        ApplyImpulse(new TimingImpulse(Selected("finish2"), green.Add(TimeSpan.FromSeconds(9.16)), "DEMO"), 1);
+        ApplyImpulse(new TimingImpulse(Selected("reaction1"), green.Add(TimeSpan.FromSeconds(0.084)), "DEMO"), SelectedTimer("reaction1"));
+        ApplyImpulse(new TimingImpulse(Selected("reaction2"), green.Add(TimeSpan.FromSeconds(0.121)), "DEMO"), SelectedTimer("reaction2"));
+        ApplyImpulse(new TimingImpulse(Selected("sixty1"), green.Add(TimeSpan.FromSeconds(1.41)), "DEMO"), SelectedTimer("sixty1"));
+        ApplyImpulse(new TimingImpulse(Selected("sixty2"), green.Add(TimeSpan.FromSeconds(1.48)), "DEMO"), SelectedTimer("sixty2"));
+        ApplyImpulse(new TimingImpulse(Selected("threeThirty1"), green.Add(TimeSpan.FromSeconds(3.92)), "DEMO"), SelectedTimer("threeThirty1"));
+        ApplyImpulse(new TimingImpulse(Selected("threeThirty2"), green.Add(TimeSpan.FromSeconds(4.02)), "DEMO"), SelectedTimer("threeThirty2"));
+        ApplyImpulse(new TimingImpulse(Selected("eighth1"), green.Add(TimeSpan.FromSeconds(5.9)), "DEMO"), SelectedTimer("eighth1"));
+        ApplyImpulse(new TimingImpulse(Selected("eighth2"), green.Add(TimeSpan.FromSeconds(6.0)), "DEMO"), SelectedTimer("eighth2"));
+        ApplyImpulse(new TimingImpulse(Selected("thousand1"), green.Add(TimeSpan.FromSeconds(7.4)), "DEMO"), SelectedTimer("thousand1"));
+        ApplyImpulse(new TimingImpulse(Selected("thousand2"), green.Add(TimeSpan.FromSeconds(7.6)), "DEMO"), SelectedTimer("thousand2"));
+        ApplyImpulse(new TimingImpulse(Selected("speed1"), green.Add(TimeSpan.FromSeconds(6.2)), "DEMO"), SelectedTimer("speed1"));
+        ApplyImpulse(new TimingImpulse(Selected("speed2"), green.Add(TimeSpan.FromSeconds(6.4)), "DEMO"), SelectedTimer("speed2"));
+        ApplyImpulse(new TimingImpulse(Selected("finish1"), green.Add(TimeSpan.FromSeconds(9.01)), "DEMO"), SelectedTimer("finish1"));
+        ApplyImpulse(new TimingImpulse(Selected("finish2"), green.Add(TimeSpan.FromSeconds(9.16)), "DEMO"), SelectedTimer("finish2"));
     }
+
+    /// <summary>
+    /// The timer of a selector: "T2 C1" gives 2; OFF and the software start give 1.
+    /// </summary>
+    private int SelectedTimer(string key) =>
+        (_channelSelectors[key].SelectedItem?.ToString() ?? "").StartsWith("T2 ", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
 
     private string Selected(string key)
     {

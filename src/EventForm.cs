@@ -1,4 +1,3 @@
-using Peldevik.DragRacing.Local.Core;
 namespace Peldevik.DragRacing.Local;
 
 internal sealed class EventForm : Form

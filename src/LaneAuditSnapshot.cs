@@ -1,5 +1,4 @@
 using System.Globalization;
-using Peldevik.DragRacing.Local.Core;
 
 namespace Peldevik.DragRacing.Local;
 

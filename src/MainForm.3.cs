@@ -10,9 +10,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Win32;
 using System.Drawing.Drawing2D;
 using System.IO.Ports;
@@ -332,6 +329,52 @@ internal sealed partial class MainForm : Form
         // Pure blue (0,0,255) gives 29, so the text is white.
         var luminance = (color.R * 299 + color.G * 587 + color.B * 114) / 1000;
         return luminance > 150 ? Color.Black : Color.White;
+    }
+
+    /// <summary>
+    /// Gives every button under root, nested ones included, the action style in the theme colours.
+    /// </summary>
+    private static void StyleActionButtons(Control root)
+    {
+        foreach (Control control in root.Controls)
+        {
+            if (control is Button button)
+            {
+                button.BackColor = AppTheme.Panel2;
+                button.ForeColor = AppTheme.ReadableOn(button.BackColor);
+                button.FlatStyle = FlatStyle.Flat;
+                button.FlatAppearance.BorderColor = AppTheme.Border;
+                button.Font = new Font("Segoe UI", 10, FontStyle.Bold);
+            }
+            StyleActionButtons(control);
+        }
+    }
+
+    /// <summary>
+    /// Highlights the operator's next step: the qualification list to print while runs wait and no
+    /// pair is loaded, the call to the start for a loaded pair, START once the start is locked,
+    /// then RUN VALID when every loaded lane of the started run has its finish.
+    /// </summary>
+    private void UpdateActionGuidance()
+    {
+        var loaded = _lane1.Competitor is not null || _lane2.Competitor is not null;
+        var finished = _runStartUtc.HasValue && loaded
+            && (_lane1.Competitor is null || _lane1.FinishTime.HasValue)
+            && (_lane2.Competitor is null || _lane2.FinishTime.HasValue);
+        var next = finished ? _validateButton
+            : _startLocked ? _startButton
+            : loaded && !_runStartUtc.HasValue ? _callStartButton
+            : !loaded && _results.Count == 0 && _runs.Count > 0 ? _printRunsButton
+            : null;
+        foreach (var button in new[] { _callStartButton, _startButton, _validateButton, _printRunsButton, _ticketButton })
+        {
+            if (button is null) continue;
+            var highlight = button == next;
+            button.BackColor = highlight ? Color.FromArgb(255, 214, 64) : AppTheme.Panel2;
+            button.ForeColor = highlight ? Color.Black : AppTheme.ReadableOn(button.BackColor);
+            button.FlatAppearance.BorderColor = highlight ? Color.White : AppTheme.Border;
+            button.FlatAppearance.BorderSize = highlight ? 2 : 1;
+        }
     }
 
     private void RefreshTimingPointVisibility()

@@ -4,6 +4,8 @@ using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,6 +53,44 @@ internal sealed partial class MainForm : Form
         // its own task until its token is cancelled.
         await Task.CompletedTask;
     }
+    /// <summary>
+    /// Reads the text lines of the MT1's Time.NET Connector on this machine, TCP port 4448, and
+    /// hands each to HandleRawLine on the UI thread. A refused or lost connection is logged and
+    /// tried again after a pause until the token is cancelled; no exception leaves the task.
+    /// </summary>
+    private async Task ReadMt1TcpAsync(CancellationToken token)
+    {
+        void Post(Action action)
+        {
+            if (!IsDisposed && IsHandleCreated) BeginInvoke(action);
+        }
+
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                using var registration = token.Register(client.Close);
+                await client.ConnectAsync(IPAddress.Loopback, 4448);
+                using var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                Post(() => AddLog("MT1 TCP: connecte au Time.NET Connector (port 4448)"));
+                while (await reader.ReadLineAsync() is { } received)
+                {
+                    var line = received;
+                    if (!string.IsNullOrWhiteSpace(line)) Post(() => HandleRawLine(line, "MT1 TCP"));
+                }
+                Post(() => AddLog("MT1 TCP: connexion perdue"));
+            }
+            catch (Exception ex)
+            {
+                if (token.IsCancellationRequested) return;
+                try { Post(() => AddLog("MT1 TCP: " + ex.Message)); } catch { return; }
+            }
+            try { await Task.Delay(2000, token); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
     internal void DisconnectAll()
     {
         // Each close is wrapped on its own, so a failure on one port does not stop the others from
@@ -316,6 +356,38 @@ internal sealed partial class MainForm : Form
             return;
         }
         UpdateAllResults();
+    }
+
+    /// <summary>
+    /// The class rule of the loaded run's category chooses the light mode that START runs. A
+    /// category without a rule changes nothing.
+    /// </summary>
+    private void ApplyClassRuleForLoadedRun()
+    {
+        if (_loadedRun is null) return;
+        var rule = GetClassRule(RunCategory(_loadedRun));
+        if (rule is null || !_treeMode.Items.Contains(rule.TreeMode)) return;
+        _treeMode.SelectedItem = rule.TreeMode;
+        AddLog($"Mode classe {rule.Category}: {rule.TreeMode}");
+    }
+
+    /// <summary>
+    /// Typed results become the lane's times of day, so LaneState gives them back: reaction beam =
+    /// green + RT, 1/8 and finish = reaction beam + their ET. A lane without green takes the timing
+    /// clock as green, and a 0 leaves that time as it is. The raw boxes are rewritten, so a later
+    /// Recalculer or RUN VALID keeps these times.
+    /// </summary>
+    private void SetManualCalc(LaneState lane, double rt, double et18, double finish)
+    {
+        if (rt == 0 && et18 == 0 && finish == 0) return;
+        static TimeSpan After(TimeSpan start, double seconds) =>
+            TimingMath.ApplyClockOffset(start, TimeSpan.FromTicks((long)Math.Round(seconds * TimeSpan.TicksPerSecond)));
+        var green = lane.GreenTime ??= CurrentTimingClock();
+        if (rt != 0) lane.ReactionBeamTime = After(green, rt);
+        var beam = lane.ReactionBeamTime ?? green;
+        if (et18 != 0) lane.EighthTime = After(beam, et18);
+        if (finish != 0) lane.FinishTime = After(beam, finish);
+        UpdateRawFromLane(lane, lane == _lane1 ? _lane1Raw : _lane2Raw);
     }
 
     private void LoadNextPendingRun()
@@ -656,5 +728,15 @@ internal sealed partial class MainForm : Form
         _startLocked = true;
         if (_startButton is not null) _startButton.Enabled = true;
         UpdateActionGuidance();
+    }
+
+    /// <summary>
+    /// An entry of the "Prochains" list: run number, round and both lanes.
+    /// </summary>
+    private sealed record RunQueueItem(RunPair Run)
+    {
+        public override string ToString() => $"Run {Run.RunNo} ({Run.Round}): {Lane(Run.Lane1)} / {Lane(Run.Lane2)}";
+
+        private static string Lane(Competitor? competitor) => competitor is null ? "BYE" : $"#{competitor.Number} {competitor.Name}";
     }
 }

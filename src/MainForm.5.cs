@@ -46,7 +46,7 @@ internal sealed partial class MainForm : Form
             // Cancelling during the wait or the delay ends the method without starting the tree;
             // finally clears the source so auto start can run again.
             await Task.Delay(TimeSpan.FromSeconds(delay), token);
-            await RunTreeSequenceAsync(startedFromGui:false);
+            await RunTreeSequenceAsync(forceLocalGreen:false);
         }
         catch (TaskCanceledException) { }
         finally { _autoStartCts?.Dispose(); _autoStartCts = null; }

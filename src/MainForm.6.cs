@@ -300,7 +300,12 @@ internal sealed partial class MainForm
     }
 
     internal string SecretariatUrlForSettings() =>
-        "https://live.racetiming.example/secretariat/?slug=" + Uri.EscapeDataString(CleanSlug(_liveSlug.Text));
+        LiveServerUrl + "secretariat/?slug=" + Uri.EscapeDataString(CleanSlug(_liveSlug.Text));
+
+    /// <summary>
+    /// The live server's base address, from the program's settings.
+    /// </summary>
+    private static string LiveServerUrl => System.Configuration.ConfigurationManager.AppSettings["LiveServerUrl"] ?? "";
 
     /// <summary>
     /// This checks the raw text, so a slug made only of symbols still counts as filled in, even
@@ -343,7 +348,7 @@ internal sealed partial class MainForm
         form.ShowDialog(this);
     }
 
-    private async Task PublishLiveStateAsync(bool force)
+    private async Task PublishLiveStateAsync(bool force = false)
     {
         if (!_livePublishingEnabled.Checked) return;
         string slug = CleanSlug(_liveSlug.Text);
@@ -364,7 +369,7 @@ internal sealed partial class MainForm
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://live.racetiming.example/api/update.php");
+            using var request = new HttpRequestMessage(HttpMethod.Post, LiveServerUrl + "api/update.php");
             request.Headers.Add("X-Drag-Token", token);
             request.Content = new StringContent(JsonSerializer.Serialize<object>(BuildLivePayload(slug)), Encoding.UTF8, "application/json");
             using var response = await http.SendAsync(request);

@@ -266,8 +266,8 @@ internal sealed partial class MainForm : Form
                 Number = after.Number,
                 Name = after.Name,
                 Field = change.Field,
-                OldValue = change.Old,
-                NewValue = change.New,
+                OldValue = change.Before,
+                NewValue = change.After,
                 Source = source
             };
         }
@@ -307,6 +307,34 @@ internal sealed partial class MainForm : Form
     }
 
     private static string FormatTodOrEmpty(TimeSpan? value) => value.HasValue ? FormatTod(value.Value) : "";
+
+    /// <summary>
+    /// Time of day to 1/10000 s, the Timy's resolution, e.g. 13:05:07.1234.
+    /// </summary>
+    private static string FormatTod(TimeSpan value) => value.ToString(@"hh\:mm\:ss\.ffff", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// Reads back a time of day written by FormatTod (a comma is taken as the decimal point); a
+    /// blank box or a value outside one day reads as nothing.
+    /// </summary>
+    private static bool TryTod(string text, out TimeSpan value)
+    {
+        value = TimeSpan.Zero;
+        if (string.IsNullOrWhiteSpace(text)) return false;
+        return TimeSpan.TryParse(text.Trim().Replace(',', '.'), CultureInfo.InvariantCulture, out value)
+            && value >= TimeSpan.Zero && value < TimeSpan.FromDays(1);
+    }
+
+    private static string F(double? value) => value.HasValue ? value.Value.ToString("0.000", CultureInfo.InvariantCulture) : "";
+
+    /// <summary>
+    /// Comma or dot as decimal separator; blank or not a number gives 0.
+    /// </summary>
+    internal static double TryDouble(string text) =>
+        double.TryParse((text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
+
+    private static bool ParseBoolean(string text) =>
+        (text ?? "").Trim().ToLowerInvariant() is "oui" or "yes" or "true" or "1" or "x";
 
     private string CurrentTrackMode() => _trackMode.SelectedItem?.ToString() ?? "1/8 mile / 660 ft";
 
@@ -450,6 +478,21 @@ internal sealed partial class MainForm : Form
 
         return sb.ToString().Trim();
     }
+
+    /// <summary>
+    /// The choices of the display-line grid: "Vide" and every source GetDisplayValue knows.
+    /// </summary>
+    internal static readonly string[] DisplaySourceOptions =
+    [
+        "Vide", "Run actuel",
+        "Pilote au depart Lane 1", "Pilote au depart Lane 2", "Nom Lane 1", "Nom Lane 2", "Categorie Lane 1", "Categorie Lane 2",
+        "Running clock Lane 1", "Running clock Lane 2", "Reaction time Lane 1", "Reaction time Lane 2",
+        "60 ft Lane 1", "60 ft Lane 2", "330 ft Lane 1", "330 ft Lane 2", "Temps 1/8 Lane 1", "Temps 1/8 Lane 2",
+        "1000 ft Lane 1", "1000 ft Lane 2", "Arrivee Lane 1", "Arrivee Lane 2", "Vitesse Lane 1", "Vitesse Lane 2",
+        "Statut Lane 1", "Statut Lane 2", "Vainqueur", "Prochain Run", "Prochain Lane 1", "Prochain Lane 2"
+    ];
+
+    internal static readonly string[] DisplayAlignmentOptions = ["Gauche", "Centre", "Droite"];
 
     private string GetDisplayValue(string source)
     {

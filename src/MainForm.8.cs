@@ -26,7 +26,7 @@ internal sealed partial class MainForm : Form
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             // The timestamp query string makes each request unique, so a cached copy of the
             // manifest is not served.
-            var json = await http.GetStringAsync("https://dragracing.peldevik.example/downloads/app-update.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture));
+            var json = await http.GetStringAsync(System.Configuration.ConfigurationManager.AppSettings["UpdateServerUrl"] + "downloads/app-update.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture));
             var info = JsonSerializer.Deserialize<UpdateInfo>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             // A missing version or download link in the manifest ends the check silently.
             if (info == null || string.IsNullOrWhiteSpace(info.LatestVersion) || string.IsNullOrWhiteSpace(info.MsiUrl))
@@ -469,4 +469,51 @@ internal sealed partial class MainForm : Form
 
         SaveCurrentEvent();
     }
+
+    /// <summary>
+    /// Reads back the round names AddEliminationRound writes, "Elim {size} - R{round}".
+    /// </summary>
+    private static bool TryParseElimRound(string round, out int size, out int roundNo)
+    {
+        size = roundNo = 0;
+        var match = System.Text.RegularExpressions.Regex.Match(round ?? "", @"^Elim (\d+) - R(\d+)$");
+        return match.Success
+            && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out size)
+            && int.TryParse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out roundNo);
+    }
+
+    private static string RunCategory(RunPair run) =>
+        !string.IsNullOrWhiteSpace(run.Category) ? run.Category : run.Lane1?.Category ?? run.Lane2?.Category ?? "";
+
+    /// <summary>
+    /// The smallest power-of-two ladder, at least 2, that holds count drivers: 5 gives 8.
+    /// </summary>
+    private static int NextBracketSize(int count)
+    {
+        var size = 2;
+        while (size < count) size *= 2;
+        return size;
+    }
+
+    /// <summary>
+    /// Puts the seeded drivers (best first, BYEs last) in ladder order, read two by two: seed s
+    /// meets seed size + 1 - s, in the NHRA order (16 cars: 1-16, 8-9, 4-13, 5-12, 2-15, 7-10,
+    /// 3-14, 6-11), so that winners paired in run order keep seeds 1 and 2 apart until the final.
+    /// </summary>
+    private static List<Competitor> ApplyNhraPairing(IReadOnlyList<Competitor> seeded, int size)
+    {
+        var order = new List<int> { 1, 2 };
+        for (var bracket = 4; bracket <= size; bracket *= 2)
+            order = order.SelectMany(seed => new[] { seed, bracket + 1 - seed }).ToList();
+        return order.Where(seed => seed <= seeded.Count).Select(seed => seeded[seed - 1]).ToList();
+    }
+}
+
+/// <summary>
+/// The update manifest read by CheckForUpdatesAsync.
+/// </summary>
+internal sealed class UpdateInfo
+{
+    public string LatestVersion { get; set; } = "";
+    public string MsiUrl { get; set; } = "";
 }

@@ -185,7 +185,29 @@ internal sealed partial class PdfTemplateForm : Form
         parent.Controls.Add(new Label { Text = text, Location = new Point(22, y), Size = new Size(872, 44), ForeColor = AppTheme.Muted });
     }
 
-    private static readonly string[] EssentialColumns = ["Classement", "Number", "Name", "Best Run", "Vehicle", "Category"];
+    internal static readonly string[] EssentialColumns = ["Classement", "Number", "Name", "Best Run", "Vehicle", "Category"];
+
+    /// <summary>
+    /// Writes the form back into the template it was given, the ticked columns in list order. A
+    /// choice with no column is refused and the dialog stays open.
+    /// </summary>
+    private void SaveTemplate()
+    {
+        var columns = _columns.CheckedItems.Cast<object>().Select(item => item.ToString() ?? "").ToList();
+        if (columns.Count == 0)
+        {
+            MessageBox.Show(this, "Selectionnez au moins une colonne.", "Edition des resultats", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+
+        _header.CopyTo(_template.HeaderImage);
+        _footer.CopyTo(_template.FooterImage);
+        _template.CustomTextEnabled = _customTextEnabled.Checked;
+        _template.CustomText = _customText.Text;
+        _template.CustomTextAlignment = GetAlignment(_customTextAlignment);
+        _template.ResultColumns = columns;
+        DialogResult = DialogResult.OK;
+    }
 
     private void SelectEssentialColumns()
     {

@@ -13,3 +13,15 @@ internal static class Program
         Application.Run(new MainForm());
     }
 }
+
+/// <summary>
+/// What the .NET 6 SDK generates for Windows Forms projects, written out for net48.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

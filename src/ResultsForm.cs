@@ -337,6 +337,13 @@ internal sealed partial class ResultsForm : Form
             columns.Zip(LegacyDefaultColumns).All(pair => pair.First == pair.Second);
     }
 
+    /// <summary>
+    /// Today's light preset in place of the old default list: the "Version allegee" columns and
+    /// every "Run n" column, among the available columns and in their order.
+    /// </summary>
+    private static List<string> UpgradeLegacyDefaultColumns(IReadOnlyList<string> availableColumns) =>
+        availableColumns.Where(column => PdfTemplateForm.EssentialColumns.Contains(column) || TryRunColumnIndex(column, out _)).ToList();
+
     private string FormatBestRun(RunResult? row)
     {
         // A row without a competitor number has no attempts to compare, so best run is blank.

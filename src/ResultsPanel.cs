@@ -1,4 +1,3 @@
-using Peldevik.DragRacing.Local.Services;
 using System.Drawing.Drawing2D;
 
 namespace Peldevik.DragRacing.Local;

@@ -210,9 +210,9 @@ internal static partial class TimyParser
     /// requires whitespace, ';', ',' or end of line after it; the lazy gap takes the first time
     /// after the channel.
     /// </summary>
-    [GeneratedRegex(@"(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$).*?(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?)", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
-    private static partial Regex ChannelBeforeTimeRegex();
+    private static readonly Regex ChannelBeforeTime = new(@"(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$).*?(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static Regex ChannelBeforeTimeRegex() => ChannelBeforeTime;
 
-    [GeneratedRegex(@"(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?).*?(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
-    private static partial Regex TimeBeforeChannelRegex();
+    private static readonly Regex TimeBeforeChannel = new(@"(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?).*?(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static Regex TimeBeforeChannelRegex() => TimeBeforeChannel;
 }

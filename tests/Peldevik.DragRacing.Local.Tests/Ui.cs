@@ -1,0 +1,112 @@
+using System.Reflection;
+using Peldevik.DragRacing.Local;
+
+namespace Peldevik.DragRacing.Local.Tests;
+
+[CollectionDefinition("UI", DisableParallelization = true)]
+public sealed class UiCollection
+{
+}
+
+/// <summary>
+/// Drives the program's windows from a test: a fresh per-user folder, the message pump, answers
+/// to the modal windows the program opens, and its private members.
+/// </summary>
+internal static class Ui
+{
+    /// <summary>
+    /// Points the per-user data folder (Mono reads XDG_CONFIG_HOME) at a new empty folder.
+    /// </summary>
+    public static string NewDataFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "drag-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        return Path.Combine(folder, "Peldevik", "DragRacingLocal");
+    }
+
+    /// <summary>
+    /// Answers the next modal windows in order, each by the text of the button to press; the
+    /// captions of the windows answered are added to the list returned.
+    /// </summary>
+    public static List<string> Answer(params string[] buttons)
+    {
+        var captions = new List<string>();
+        var next = 0;
+        var timer = new System.Windows.Forms.Timer { Interval = 60 };
+        timer.Tick += (_, _) =>
+        {
+            if (next >= buttons.Length) { timer.Dispose(); return; }
+            foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+            {
+                if (!form.Modal) continue;
+                var button = Buttons(form).FirstOrDefault(b => b.Text.Replace("&", "") == buttons[next] && b.Visible);
+                if (button is null) continue;
+                captions.Add(form.Text);
+                next++;
+                button.PerformClick();
+                return;
+            }
+        };
+        timer.Start();
+        return captions;
+    }
+
+    public static IEnumerable<Button> Buttons(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is Button b ? new[] { b } : []).Concat(Buttons(c)));
+
+    /// <summary>
+    /// Lets the program's events run until the condition holds.
+    /// </summary>
+    public static void Pump(Func<bool> until, int timeoutMs = 15000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!until())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("condition not reached");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static void Wait(Task task, int timeoutMs = 15000)
+    {
+        Pump(() => task.IsCompleted, timeoutMs);
+        task.GetAwaiter().GetResult();
+    }
+
+    public static object? Call(object target, string method, params object?[] args) =>
+        Method(target.GetType(), method, args.Length).Invoke(target, args);
+
+    public static T Get<T>(object target, string field) =>
+        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    private static MethodInfo Method(Type type, string name, int count) =>
+        type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(m => m.Name == name && m.GetParameters().Length == count);
+
+    /// <summary>
+    /// A main window built as Program builds it, in a fresh data folder unless one is set up.
+    /// </summary>
+    public static MainForm NewMainForm()
+    {
+        UiText.Save("fr");
+        return new MainForm();
+    }
+
+    /// <summary>
+    /// Disposes the main window with the windows and timers it keeps outside its controls.
+    /// </summary>
+    public static void Close(MainForm form)
+    {
+        foreach (var field in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+        {
+            if (field.GetValue(form) is System.Windows.Forms.Timer timer) timer.Dispose();
+        }
+        form.DisconnectAll();
+        Get<SettingsForm?>(form, "_settingsForm")?.Dispose();
+        Get<Form>(form, "_ledForm").Dispose();
+        form.Dispose();
+        foreach (var open in Application.OpenForms.Cast<Form>().ToList()) open.Dispose();
+    }
+}
