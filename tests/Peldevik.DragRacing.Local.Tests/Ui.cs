@@ -29,28 +29,43 @@ internal static class Ui
     /// Answers the next modal windows in order, each by the text of the button to press; the
     /// captions of the windows answered are added to the list returned.
     /// </summary>
-    public static List<string> Answer(params string[] buttons)
+    public static List<string> Answer(params string[] buttons) =>
+        Modal(buttons.Select<string, Func<Form, bool>>(text => form => Press(form, text)).ToArray());
+
+    /// <summary>
+    /// Hands the topmost modal window to each step in turn, until the step returns true; the
+    /// captions of the windows done are added to the list returned.
+    /// </summary>
+    public static List<string> Modal(params Func<Form, bool>[] steps)
     {
         var captions = new List<string>();
         var next = 0;
         var timer = new System.Windows.Forms.Timer { Interval = 60 };
         timer.Tick += (_, _) =>
         {
-            if (next >= buttons.Length) { timer.Dispose(); return; }
-            foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList())
-            {
-                if (!form.Modal) continue;
-                var button = Buttons(form).FirstOrDefault(b => b.Text.Replace("&", "") == buttons[next] && b.Visible);
-                if (button is null) continue;
-                captions.Add(form.Text);
-                next++;
-                button.PerformClick();
-                return;
-            }
+            if (next >= steps.Length) { timer.Dispose(); return; }
+            var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+            if (form is null) return;
+            var caption = form.Text;
+            if (!steps[next](form)) return;
+            captions.Add(caption);
+            next++;
         };
         timer.Start();
         return captions;
     }
+
+    /// <summary>
+    /// Presses the button of that text (ignoring the access-key marker) on the form.
+    /// </summary>
+    public static bool Press(Form form, string text)
+    {
+        var button = Buttons(form).FirstOrDefault(b => b.Text.Replace("&", "") == text && b.Visible && b.Enabled);
+        button?.PerformClick();
+        return button is not null;
+    }
+
+    public static void Set(object target, string field, string text) => Get<Control>(target, field).Text = text;
 
     public static IEnumerable<Button> Buttons(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => (c is Button b ? new[] { b } : []).Concat(Buttons(c)));
