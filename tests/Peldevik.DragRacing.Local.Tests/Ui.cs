@@ -22,7 +22,7 @@ internal static class Ui
         var folder = Path.Combine(Path.GetTempPath(), "drag-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-        return Path.Combine(folder, "Peldevik", "DragRacingLocal");
+        return Directory.CreateDirectory(Path.Combine(folder, "Peldevik", "DragRacingLocal")).FullName;
     }
 
     /// <summary>
@@ -65,10 +65,23 @@ internal static class Ui
         return button is not null;
     }
 
+    /// <summary>
+    /// Answers a file dialog (Save or Open) with that path.
+    /// </summary>
+    public static bool ChooseFile(Form form, string path)
+    {
+        var name = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+        if (name is null) return false;
+        name.Text = path;
+        return Press(form, "Save") || Press(form, "Open");
+    }
+
+    public static IEnumerable<Control> Controls(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
     public static void Set(object target, string field, string text) => Get<Control>(target, field).Text = text;
 
-    public static IEnumerable<Button> Buttons(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is Button b ? new[] { b } : []).Concat(Buttons(c)));
+    public static IEnumerable<Button> Buttons(Control root) => Controls(root).OfType<Button>();
 
     /// <summary>
     /// Lets the program's events run until the condition holds.
