@@ -61,8 +61,10 @@ internal static class Ui
     public static bool Press(Form form, string text)
     {
         var button = Buttons(form).FirstOrDefault(b => b.Text.Replace("&", "") == text && b.Visible && b.Enabled);
-        button?.PerformClick();
-        return button is not null;
+        if (button is null) return false;
+        // Clicked after the timer's tick returns, so a window that the click opens gets its own turn.
+        form.BeginInvoke(new Action(button.PerformClick));
+        return true;
     }
 
     /// <summary>
