@@ -111,6 +111,9 @@ internal static class Ui
     public static T Get<T>(object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
+    public static void Put(object target, string field, object? value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
+
     private static MethodInfo Method(Type type, string name, int count) =>
         type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
             .First(m => m.Name == name && m.GetParameters().Length == count);
