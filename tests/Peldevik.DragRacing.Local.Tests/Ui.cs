@@ -41,6 +41,7 @@ internal static class Ui
         var captions = new List<string>();
         var next = 0;
         var timer = new System.Windows.Forms.Timer { Interval = 60 };
+        Pending.Add(timer);
         timer.Tick += (_, _) =>
         {
             if (next >= steps.Length) { timer.Dispose(); return; }
@@ -54,6 +55,13 @@ internal static class Ui
         timer.Start();
         return captions;
     }
+
+    private static readonly List<System.Windows.Forms.Timer> Pending = [];
+
+    /// <summary>
+    /// The text of a message box (Mono draws it from this field).
+    /// </summary>
+    public static string MessageText(Form form) => Get<string>(form, "msgbox_text");
 
     /// <summary>
     /// Presses the button of that text (ignoring the access-key marker) on the form.
@@ -141,5 +149,7 @@ internal static class Ui
         Get<Form>(form, "_ledForm").Dispose();
         form.Dispose();
         foreach (var open in Application.OpenForms.Cast<Form>().ToList()) open.Dispose();
+        foreach (var timer in Pending) timer.Dispose();
+        Pending.Clear();
     }
 }
