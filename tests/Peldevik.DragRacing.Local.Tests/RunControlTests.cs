@@ -38,7 +38,12 @@ public sealed class RunControlTests
             main.Competitors.Add(Bob);
             main.LoadRun(new RunPair { RunNo = 1, Round = "Qualification", Category = "Pro", Lane1 = Alice, Lane2 = Bob });
             var captions = Ui.Modal(form => form is AuditReasonForm && Reason(form) && Ui.Press(form, "Enregistrer"));
-            main.ApplyManualResults("OK", 0, 0.05, 6.1, 9.8, "OK", 0, 0.04, 6.0, 9.5);
+            using var runs = new RunsForm(main);
+            var grid = Ui.Get<DataGridView>(runs, "_resultsGrid");
+            string[][] typed = [["OK", "", "0,05", "6.1", "9.800"], ["OK", "", "0.04", "6,0", "9.5"]];
+            for (var row = 0; row < 2; row++)
+                for (var cell = 0; cell < 5; cell++) grid.Rows[row].Cells[cell + 1].Value = typed[row][cell];
+            Ui.Call(runs, "ApplyResults");
 
             Assert.Equal(["Journal audit - correction manuelle"], captions);
             var lane1 = Ui.Get<LaneState>(main, "_lane1");
