@@ -60,9 +60,12 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task ReadMt1TcpAsync(CancellationToken token)
     {
+        // A closing window refuses BeginInvoke; what the reader posts then is dropped.
         void Post(Action action)
         {
-            if (!IsDisposed && IsHandleCreated) BeginInvoke(action);
+            if (IsDisposed || !IsHandleCreated) return;
+            try { BeginInvoke(action); }
+            catch (InvalidOperationException) { }
         }
 
         while (!token.IsCancellationRequested)
@@ -84,7 +87,7 @@ internal sealed partial class MainForm : Form
             catch (Exception ex)
             {
                 if (token.IsCancellationRequested) return;
-                try { Post(() => AddLog("MT1 TCP: " + ex.Message)); } catch { return; }
+                Post(() => AddLog("MT1 TCP: " + ex.Message));
             }
             try { await Task.Delay(2000, token); }
             catch (OperationCanceledException) { return; }
