@@ -27,7 +27,7 @@ public sealed class LadderTests
             {
                 if (run.Lane2 is not null)
                 {
-                    Ui.Modal(form => form is AuditReasonForm && Reason(form) && Ui.Press(form, "Enregistrer"));
+                    Ui.Modal(Ui.AuditReason("Decision du directeur de course"));
                     main.ApplyManualResults("OK", 0, 0.05, 9.0, 9.0, "OK", 0, 0.06, 9.2, 9.2);
                 }
                 Ui.Answer("No");
@@ -67,10 +67,4 @@ public sealed class LadderTests
 
     private static List<string> Pairs(MainForm main, string round) =>
         main.Runs.Where(r => r.Round == round).OrderBy(r => r.RunNo).Select(r => $"{r.Lane1?.Number}-{r.Lane2?.Number}").ToList();
-
-    private static bool Reason(Form form)
-    {
-        Ui.Set(form, "_reason", "Decision du directeur de course");
-        return true;
-    }
 }

@@ -37,7 +37,7 @@ public sealed class RunControlTests
             main.Competitors.Add(Alice);
             main.Competitors.Add(Bob);
             main.LoadRun(new RunPair { RunNo = 1, Round = "Qualification", Category = "Pro", Lane1 = Alice, Lane2 = Bob });
-            var captions = Ui.Modal(form => form is AuditReasonForm && Reason(form) && Ui.Press(form, "Enregistrer"));
+            var captions = Ui.Modal(Ui.AuditReason("Chrono corrige a la main"));
             using var runs = new RunsForm(main);
             var grid = Ui.Get<DataGridView>(runs, "_resultsGrid");
             string[][] typed = [["OK", "", "0,05", "6.1", "9.800"], ["OK", "", "0.04", "6,0", "9.5"]];
@@ -92,11 +92,5 @@ public sealed class RunControlTests
         {
             Ui.Close(main);
         }
-    }
-
-    private static bool Reason(Form form)
-    {
-        Ui.Set(form, "_reason", "Chrono corrige a la main");
-        return true;
     }
 }

@@ -80,7 +80,7 @@ public sealed class RunsTests
             Assert.Equal(9.2, lane1.Total!.Value, 3);
 
             finish.Text = $"{green.Add(TimeSpan.FromSeconds(9.5)):hh\\:mm\\:ss\\.ffff}";
-            Ui.Modal(form => form is AuditReasonForm && Reason(form) && Ui.Press(form, "Enregistrer"));
+            Ui.Modal(Ui.AuditReason("Cellule decalee"));
             Ui.Call(main, "RecalculateFromRaw");
             Assert.Equal(9.5, lane1.Total!.Value, 3);
             Assert.Equal(["Heure finish", "Total vert-arrivee"], main.AuditLog.Select(e => e.Field));
@@ -102,11 +102,5 @@ public sealed class RunsTests
         {
             Ui.Close(main);
         }
-    }
-
-    private static bool Reason(Form form)
-    {
-        Ui.Set(form, "_reason", "Cellule decalee");
-        return true;
     }
 }

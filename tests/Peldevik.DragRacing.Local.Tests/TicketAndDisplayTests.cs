@@ -56,7 +56,7 @@ public sealed class TicketAndDisplayTests
         try
         {
             main.LoadRun(new RunPair { RunNo = 3, Round = "Qualification", Lane1 = new Competitor { Number = "7", Name = "Hélène Brûlé" }, Lane2 = new Competitor { Number = "9", Name = "Bob" } });
-            Ui.Modal(form => form is AuditReasonForm && Reason(form) && Ui.Press(form, "Enregistrer"));
+            Ui.Modal(Ui.AuditReason("Saisie manuelle"));
             main.ApplyManualResults("OK", 0, 0.05, 6.1, 9.8, "OK", 0, 0.06, 6.2, 10.2);
             main.DisplayLines[0].Source = "Nom Lane 1";
             main.DisplayLines[1].Source = "Arrivee Lane 1";
@@ -82,11 +82,6 @@ public sealed class TicketAndDisplayTests
         }
     }
 
-    private static bool Reason(Form form)
-    {
-        Ui.Set(form, "_reason", "Saisie manuelle");
-        return true;
-    }
 
     private static void Validate(MainForm main, string expected)
     {

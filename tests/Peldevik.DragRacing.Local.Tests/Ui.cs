@@ -89,6 +89,16 @@ internal static class Ui
     public static IEnumerable<Control> Controls(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
+    /// <summary>
+    /// A step that gives the audit dialog its reason and records it.
+    /// </summary>
+    public static Func<Form, bool> AuditReason(string reason) => form =>
+    {
+        if (form is not AuditReasonForm) return false;
+        Set(form, "_reason", reason);
+        return Press(form, "Enregistrer");
+    };
+
     public static void Set(object target, string field, string text) => Get<Control>(target, field).Text = text;
 
     public static IEnumerable<Button> Buttons(Control root) => Controls(root).OfType<Button>();
