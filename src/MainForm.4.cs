@@ -656,7 +656,10 @@ internal sealed partial class MainForm : Form
         (a.Vehicle, b.Vehicle) = (b.Vehicle, a.Vehicle);
         (a.GreenTime, b.GreenTime) = (b.GreenTime, a.GreenTime);
         (a.ReactionBeamTime, b.ReactionBeamTime) = (b.ReactionBeamTime, a.ReactionBeamTime);
+        (a.SixtyFootTime, b.SixtyFootTime) = (b.SixtyFootTime, a.SixtyFootTime);
+        (a.ThreeThirtyFootTime, b.ThreeThirtyFootTime) = (b.ThreeThirtyFootTime, a.ThreeThirtyFootTime);
         (a.EighthTime, b.EighthTime) = (b.EighthTime, a.EighthTime);
+        (a.ThousandFootTime, b.ThousandFootTime) = (b.ThousandFootTime, a.ThousandFootTime);
         (a.SpeedTrapTime, b.SpeedTrapTime) = (b.SpeedTrapTime, a.SpeedTrapTime);
         (a.FinishTime, b.FinishTime) = (b.FinishTime, a.FinishTime);
         (a.Status, b.Status) = (b.Status, a.Status);
