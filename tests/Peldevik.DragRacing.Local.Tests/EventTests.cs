@@ -76,6 +76,7 @@ public sealed class EventTests
             Assert.Equal(9.5, main.Results.Single().Finish);
             Assert.Equal("T1 C2", main.ChannelSelectors["sixty1"].SelectedItem);
             Assert.Equal("1000 ft", main.TrackMode.SelectedItem);
+            Assert.Equal(2m, Ui.Get<NumericUpDown>(main, "_runNumber").Value);
         }
         finally
         {

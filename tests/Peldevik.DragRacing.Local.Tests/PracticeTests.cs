@@ -31,6 +31,11 @@ public sealed class PracticeTests
             Assert.Equal(9.6, alice.BestEt!.Value, 3);
             using var practice = new PracticeForm(main);
             Assert.Equal(2, Ui.Get<DataGridView>(practice, "_bestGrid").Rows.Count);
+
+            // After a restart the Nr box continues after the stored runs.
+            Ui.Close(main);
+            main = Ui.NewMainForm();
+            Assert.Equal(3m, Ui.Get<NumericUpDown>(main, "_runNumber").Value);
         }
         finally
         {
