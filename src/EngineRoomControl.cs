@@ -40,7 +40,7 @@ internal static class TabularImport
         // Rows whose cells are all blank are dropped here, so the first non-blank row becomes the
         // header row.
         var rawRows = rows
-            .Select(row => row.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(cell => GetCellText(workbookPart, cell)).ToList())
+            .Select(row => GetRowValues(workbookPart, row))
             .Where(values => values.Any(value => !string.IsNullOrWhiteSpace(value)))
             .ToList();
         return FromRows(rawRows);
@@ -79,6 +79,24 @@ internal static class TabularImport
             result.Rows.Add(row);
         }
         return result;
+    }
+
+    /// <summary>
+    /// Each cell goes to the column its reference names (A = 0, Z = 25, AA = 26); Excel writes no
+    /// cell for a blank one, so the gaps stay empty. A cell without a reference takes the next
+    /// position.
+    /// </summary>
+    private static List<string> GetRowValues(DocumentFormat.OpenXml.Packaging.WorkbookPart workbookPart, DocumentFormat.OpenXml.Spreadsheet.Row row)
+    {
+        var values = new List<string>();
+        foreach (var cell in row.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>())
+        {
+            var column = 0;
+            foreach (var letter in (cell.CellReference?.Value ?? "").TakeWhile(char.IsLetter)) column = column * 26 + char.ToUpperInvariant(letter) - 'A' + 1;
+            while (values.Count < column - 1) values.Add("");
+            values.Add(GetCellText(workbookPart, cell));
+        }
+        return values;
     }
 
     private static string GetCellText(DocumentFormat.OpenXml.Packaging.WorkbookPart workbookPart, DocumentFormat.OpenXml.Spreadsheet.Cell cell)

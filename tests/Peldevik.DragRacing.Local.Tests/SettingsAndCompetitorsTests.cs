@@ -80,6 +80,7 @@ public sealed class SettingsAndCompetitorsTests
             Assert.Equal(["12", "21", "22"], main.Competitors.Select(c => c.Number));
             Assert.Equal("Zoé Lefèvre", main.Competitors[1].Name);
             Assert.False(main.Competitors[1].IsElectric);
+            Assert.Equal("Pro Stock", main.Competitors[2].Category);
             Assert.Equal(3, EventStore.Load(EventStore.AutoSavePath).Competitors.Count);
         }
         finally
@@ -105,8 +106,9 @@ public sealed class SettingsAndCompetitorsTests
         var index = rows.SelectMany(r => r).Distinct().Select((v, i) => (v, i)).ToDictionary(p => p.v, p => p.i);
         var sheetPart = workbook.AddNewPart<WorksheetPart>();
         var data = new SheetData();
-        foreach (var values in rows)
-            data.Append(new Row(values.Select(v => new Cell { DataType = CellValues.SharedString, CellValue = new CellValue(index[v].ToString()) })));
+        // As Excel writes it: cells carry their reference and a blank cell is left out.
+        foreach (var (values, row) in rows.Select((values, row) => (values, row + 1)))
+            data.Append(new Row(values.Select((v, column) => (v, column)).Where(c => c.v != "").Select(c => new Cell { CellReference = $"{(char)('A' + c.column)}{row}", DataType = CellValues.SharedString, CellValue = new CellValue(index[c.v].ToString()) })));
         sheetPart.Worksheet = new Worksheet(data);
         workbook.Workbook.AppendChild(new Sheets(new Sheet { Id = workbook.GetIdOfPart(sheetPart), SheetId = 1, Name = "Pilotes" }));
     }
