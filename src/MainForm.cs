@@ -23,7 +23,7 @@ internal sealed partial class MainForm : Form
     private const string AppVersion = "v0.1.114";
     private const string AppVersionNumber = "0.1.114";
     private const string UpdateInfoUrl = "https://updates.example/downloads/app-update.json";
-    private const string OnlineHelpUrl = "https://updates.example/help.html";
+    private static string OnlineHelpUrl => System.Configuration.ConfigurationManager.AppSettings["HelpUrl"] ?? "";
     private const string SoftwareStartLabel = "DEPART LOGICIEL";
     private const string LegacyPcStartLabel = "HEURE PC";
     /// <summary>

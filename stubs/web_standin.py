@@ -8,6 +8,7 @@
   the last state of that slug.
 - Update server (setting UpdateServerUrl): GET downloads/app-update.json serves the manifest file
   given with --manifest (LatestVersion, MsiUrl); without that file there is none (404).
+- Help (setting HelpUrl): GET help.html serves the program's own help page, src/Help.html.
 
 Start: python3 stubs/web_standin.py --port 8765 [--manifest FILE]
 """
@@ -19,6 +20,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
 LIVE_STATES = {}
+HELP_PAGE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "src", "Help.html")
 REFUSAL = "Licence refusee: ce serveur de licence de remplacement n'accorde aucune licence."
 
 
@@ -63,6 +65,9 @@ class Handler(BaseHTTPRequestHandler):
         elif url.path == "/downloads/app-update.json" and self.manifest and os.path.isfile(self.manifest):
             with open(self.manifest, encoding="utf-8") as manifest:
                 self.answer(200, manifest.read())
+        elif url.path == "/help.html":
+            with open(HELP_PAGE, encoding="utf-8") as page:
+                self.answer(200, page.read(), "text/html; charset=utf-8")
         else:
             self.answer(404, json.dumps({"ok": False, "error": "introuvable"}))
 

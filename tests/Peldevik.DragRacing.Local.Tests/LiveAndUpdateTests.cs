@@ -63,6 +63,17 @@ public sealed class LiveAndUpdateTests
         }
     }
 
+    [Fact]
+    public void HelpAddressAnswersWithTheHelpPageShippedBesideTheProgram()
+    {
+        using var server = new WebStandIn();
+        var address = (string)typeof(MainForm).GetProperty("OnlineHelpUrl", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+        using var http = new System.Net.Http.HttpClient();
+        var page = http.GetStringAsync(address).GetAwaiter().GetResult();
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Help.html")), page);
+        Assert.Contains("RUN VALID", page);
+    }
+
     private static void Validate(MainForm main, string slug, string token)
     {
         main.LiveSlug.Text = slug;
