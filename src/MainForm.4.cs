@@ -327,14 +327,22 @@ internal sealed partial class MainForm : Form
         AddLog($"{_runs.Count} runs generes pour {category}");
     }
     internal void RefreshRunSelector() { }
+    /// <summary>
+    /// Sets the run number and shows it in the Nr box.
+    /// </summary>
+    private void SetRunNumber(int runNo)
+    {
+        _runNo = runNo;
+        // The run number is clamped to the control's range because setting Value outside
+        // Minimum..Maximum throws. _runNo still keeps the true run number.
+        _runNumber.Value = Math.Max(_runNumber.Minimum, Math.Min(_runNumber.Maximum, runNo));
+    }
+
     internal void LoadRun(RunPair run)
     {
         ClearLanes();
         _loadedRun = run;
-        _runNo = run.RunNo;
-        // The run number is clamped to the control's range because setting Value outside
-        // Minimum..Maximum throws. _runNo still keeps the true run number.
-        _runNumber.Value = Math.Max(_runNumber.Minimum, Math.Min(_runNumber.Maximum, run.RunNo));
+        SetRunNumber(run.RunNo);
         if (run.Lane1 is not null) SetLane(_lane1, _lane1Pilot, run.Lane1);
         if (run.Lane2 is not null) SetLane(_lane2, _lane2Pilot, run.Lane2);
         ApplyClassRuleForLoadedRun();

@@ -49,7 +49,7 @@ internal sealed partial class MainForm
         _event.TrackMode = CurrentTrackMode();
         // The event is saved right after it is created. With _eventPath null it goes to the
         // autosave file, and that file is what RestoreAutoSavedEvent reads at the next start.
-        _eventPath = null; _competitors.Clear(); _classRules.Clear(); _runs.Clear(); _results.Clear(); _auditLog.Clear(); _runNo=1; _runNumber.Value=Math.Max(_runNumber.Minimum,Math.Min(_runNumber.Maximum,_runNo)); _loadedRun=null; ClearLanes(); RefreshCategoryFilter(); RefreshParticipantGrid(); SaveCurrentEvent(); AddLog("Evenement cree: "+_event.Name);
+        _eventPath = null; _competitors.Clear(); _classRules.Clear(); _runs.Clear(); _results.Clear(); _auditLog.Clear(); SetRunNumber(1); _loadedRun=null; ClearLanes(); RefreshCategoryFilter(); RefreshParticipantGrid(); SaveCurrentEvent(); AddLog("Evenement cree: "+_event.Name);
     }
 
     private void RestoreAutoSavedEvent()
@@ -72,7 +72,7 @@ internal sealed partial class MainForm
             RestoreTheme(_event.ThemeMode);
             // The next run number continues after the highest stored RunNo, not after the result
             // count. Results with RunNo 1, 2 and 5 give run 6. An empty list starts again at 1.
-            _runNo=_results.Count==0?1:_results.Max(r=>r.RunNo)+1; _runNumber.Value=Math.Max(_runNumber.Minimum,Math.Min(_runNumber.Maximum,_runNo));
+            SetRunNumber(_results.Count==0?1:_results.Max(r=>r.RunNo)+1);
             AddLog("Evenement courant et parametres restaures");
         }
         catch (Exception ex) { AddLog("Restauration des parametres impossible: "+ex.Message); }
@@ -99,7 +99,7 @@ internal sealed partial class MainForm
         ApplyLiveSettingsFromEvent();
         ApplyHardwareSettingsFromEvent();
         RestoreTheme(_event.ThemeMode);
-        _runNo=_results.Count==0?1:_results.Max(r=>r.RunNo)+1; _runNumber.Value=Math.Max(_runNumber.Minimum,Math.Min(_runNumber.Maximum,_runNo)); _loadedRun=null; ClearLanes(); RefreshCategoryFilter(); RefreshParticipantGrid(); UpdateRunQueueDisplay(); AddLog("Evenement charge: "+_event.Name);
+        SetRunNumber(_results.Count==0?1:_results.Max(r=>r.RunNo)+1); _loadedRun=null; ClearLanes(); RefreshCategoryFilter(); RefreshParticipantGrid(); UpdateRunQueueDisplay(); AddLog("Evenement charge: "+_event.Name);
     }
 
     private void ExportEvent()
