@@ -15,9 +15,8 @@ internal static class BracketPdfExporter {
     /// </summary>
     private const int PageWidth = 1754, PageHeight = 1240, Margin = 54;
     public static void Export(string path, EventDocument eventDocument, IReadOnlyList<RunPair> runs) {
-        var image = RenderPage(eventDocument, runs);
+        using var image = RenderPage(eventDocument, runs);
         WriteImagePdf(path, [image]);
-        image.Dispose();
     }
     private static Image RenderPage(EventDocument eventDocument, IReadOnlyList<RunPair> runs) {
         var bmp = new Bitmap(PageWidth, PageHeight);
@@ -87,16 +86,20 @@ internal static class BracketPdfExporter {
             // runs. Size 8 gives 4 heats in round 1, 2 in round 2 and 1 in round 3.
             int maxRuns = Math.Max(Math.Max(1, size / (int)Math.Pow(2, column.Round)), runs.Count);
             // Heats start 52 pixels below the grid top, under the 34 pixel column header. With 4
-            // heats: slot 251, box 104 after clamping.
+            // heats: slot 251, box 104 after clamping. A card never outgrows its slot: 32 heats
+            // give 31 pixel slots and cards.
             int slot = (gridRect.Height - 58) / maxRuns;
-            int boxH = Math.Clamp(slot - 14, 58, 104);
+            int boxH = Math.Min(slot, Math.Clamp(slot - 14, 58, 104));
             for (int i = 0; i < maxRuns; i++) {
                 // Centres the card in its slot, so its midpoint sits about slot/2 into the slot.
                 // The connector target in line 88 relies on this.
                 int y = gridRect.Y + 52 + i * slot + Math.Max(0, (slot - boxH) / 2);
                 var box = new Rectangle(x, y, columnWidth, boxH);
                 var run = i < runs.Count ? runs[i] : null;
+                // What a small card can't hold is cut at its edge rather than drawn over the next.
+                g.SetClip(Rectangle.Inflate(box, 1, 1));
                 DrawRunCard(g, run, box, boxBrush, byeBrush, border, runFont, pilotFont, detailFont);
+                g.ResetClip();
                 // The last column has no next round, so it gets no connectors.
                 if (column.Round < columns.Count) {
                     int nextX = x + columnWidth + gap;
@@ -194,8 +197,8 @@ internal static class BracketPdfExporter {
     private static string FormatEventDates(DateTime start, DateTime end) {
         // A default DateTime means "not set". With neither date set, the subtitle has no dates.
         if (start == default && end == default) return "";
-        // A missing end date or a one-day event shows a single date.
-        if (end == default || start.Date == end.Date) return start.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        // A missing start or end date, or a one-day event, shows the single date that is set.
+        if (start == default || end == default || start.Date == end.Date) return (start == default ? end : start).ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
         // Within one month, only the start day is printed before the full end date.
         if (start.Month == end.Month && start.Year == end.Year) return $"{start:dd} au {end:dd.MM.yyyy}";
         return $"{start:dd.MM.yyyy} au {end:dd.MM.yyyy}";

@@ -47,9 +47,11 @@ internal sealed class CompetitorsForm : Form
         // pressed.
         FormClosing += (_, _) => main.SaveEventNow();
         // Also refresh on list events, so grid edits, deletions and changes to runs update the
-        // highlight.
-        main.Competitors.ListChanged += (_, _) => UpdateGenerateHighlight(generate, main);
-        main.Runs.ListChanged += (_, _) => UpdateGenerateHighlight(generate, main);
+        // highlight. The main form's lists outlive this window, so the handler leaves with it.
+        System.ComponentModel.ListChangedEventHandler listChanged = (_, _) => UpdateGenerateHighlight(generate, main);
+        main.Competitors.ListChanged += listChanged;
+        main.Runs.ListChanged += listChanged;
+        Disposed += (_, _) => { main.Competitors.ListChanged -= listChanged; main.Runs.ListChanged -= listChanged; };
         Controls.AddRange([importButton, addButton, generate, saveButton]);
 
         var grid = Grid();

@@ -101,7 +101,8 @@ internal static class TabularImport
 
     private static string GetCellText(DocumentFormat.OpenXml.Packaging.WorkbookPart workbookPart, DocumentFormat.OpenXml.Spreadsheet.Cell cell)
     {
-        var raw = cell.CellValue?.InnerText ?? "";
+        // An inline-string cell keeps its text in the cell itself, with no cell value.
+        var raw = cell.CellValue?.InnerText ?? cell.InlineString?.InnerText ?? "";
         // A shared-string cell stores an index into the workbook's string table; an index that
         // doesn't parse or is out of range falls back to the raw text or an empty string.
         if (cell.DataType?.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.SharedString && int.TryParse(raw, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var index))

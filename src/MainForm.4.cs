@@ -671,6 +671,8 @@ internal sealed partial class MainForm : Form
         (a.SpeedTrapTime, b.SpeedTrapTime) = (b.SpeedTrapTime, a.SpeedTrapTime);
         (a.FinishTime, b.FinishTime) = (b.FinishTime, a.FinishTime);
         (a.Status, b.Status) = (b.Status, a.Status);
+        (a.IsStaged, b.IsStaged) = (b.IsStaged, a.IsStaged);
+        (a.FaultOrder, b.FaultOrder) = (b.FaultOrder, a.FaultOrder);
     }
 
     private static void SwapTextBoxes(Dictionary<string, TextBox> a, Dictionary<string, TextBox> b)

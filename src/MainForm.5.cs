@@ -96,6 +96,11 @@ internal sealed partial class MainForm : Form
             _status.Text = "Run termine: plus de pilote disponible dans la liste";
     }
 
+    /// <summary>
+    /// The participant grid's fonts, made once: every refresh restyles the grid.
+    /// </summary>
+    private static readonly Font ParticipantNumberFont = new("Segoe UI", 11.5f, FontStyle.Bold), ParticipantFont = new("Segoe UI", 11f, FontStyle.Bold), ParticipantHeaderFont = new("Segoe UI", 10.5f, FontStyle.Bold);
+
     private void StyleParticipantColumns()
     {
         var number = _participantGrid.Columns["Number"];
@@ -104,21 +109,21 @@ internal sealed partial class MainForm : Form
             number.HeaderText = "Number"; number.Width = 68;
             number.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             number.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
-            number.DefaultCellStyle.Font = new Font("Segoe UI", 11.5f, FontStyle.Bold);
+            number.DefaultCellStyle.Font = ParticipantNumberFont;
         }
         var name = _participantGrid.Columns["Name"];
         if (name is not null)
         {
             name.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
-            name.DefaultCellStyle.Font = new Font("Segoe UI", 11f, FontStyle.Bold);
+            name.DefaultCellStyle.Font = ParticipantFont;
         }
         var category = _participantGrid.Columns["Category"];
         if (category is not null)
         {
             category.Width = 110; category.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
-            category.DefaultCellStyle.Font = new Font("Segoe UI", 11f, FontStyle.Bold);
+            category.DefaultCellStyle.Font = ParticipantFont;
         }
-        _participantGrid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 10.5f, FontStyle.Bold);
+        _participantGrid.ColumnHeadersDefaultCellStyle.Font = ParticipantHeaderFont;
         _participantGrid.RowTemplate.Height = 32;
     }
 

@@ -255,8 +255,9 @@ internal sealed partial class PdfTemplateForm : Form
             // A path on the image template wins; the separate path passed in is used only when the
             // template path is blank or whitespace.
             var imagePath = string.IsNullOrWhiteSpace(template.Path) ? legacyPath : template.Path;
-            // Any non-blank path turns the image on, even when the template says it is disabled.
-            _enabled.Checked = template.Enabled || !string.IsNullOrWhiteSpace(imagePath);
+            // An old separate path turns the image on while the template has no path of its own, as
+            // the export shows it; a template path keeps the template's own choice.
+            _enabled.Checked = template.Enabled || (string.IsNullOrWhiteSpace(template.Path) && !string.IsNullOrWhiteSpace(legacyPath));
             _enabled.Location = new Point(18, 28);
             _path.Location = new Point(18, 62);
             _path.Size = new Size(520, 28);

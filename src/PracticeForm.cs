@@ -14,6 +14,10 @@ internal sealed class PracticeForm : Form
     private readonly ComboBox _category = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly DataGridView _bestGrid = Grid();
     private readonly DataGridView _attemptsGrid = Grid();
+    /// <summary>
+    /// One font for both grids, made once: each reload restyles them.
+    /// </summary>
+    private static readonly Font GridFont = new("Segoe UI", 10.5f, FontStyle.Bold);
 
     public PracticeForm(MainForm main)
     {
@@ -187,8 +191,8 @@ internal sealed class PracticeForm : Form
             grid.DefaultCellStyle.ForeColor = AppTheme.ReadableOn(AppTheme.Panel);
             grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(255, 214, 64);
             grid.DefaultCellStyle.SelectionForeColor = Color.Black;
-            grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 10.5f, FontStyle.Bold);
-            grid.DefaultCellStyle.Font = new Font("Segoe UI", 10.5f, FontStyle.Bold);
+            grid.ColumnHeadersDefaultCellStyle.Font = GridFont;
+            grid.DefaultCellStyle.Font = GridFont;
             grid.RowTemplate.Height = 30;
         }
     }

@@ -19,12 +19,18 @@ internal static class QualificationPdfExporter
     public static void Export(string path, EventDocument eventDocument, IReadOnlyList<RunPair> runs)
     {
         // The bitmaps must stay alive until WriteImagePdf has encoded them, and they are disposed
-        // only afterwards.
+        // only afterwards, also when the file can't be written.
         var pages = RenderPages(eventDocument, runs);
-        WriteImagePdf(path, pages);
-        foreach (var page in pages)
+        try
         {
-            page.Dispose();
+            WriteImagePdf(path, pages);
+        }
+        finally
+        {
+            foreach (var page in pages)
+            {
+                page.Dispose();
+            }
         }
     }
 
@@ -110,9 +116,9 @@ internal static class QualificationPdfExporter
             g.DrawString($"Run: {pair.RunNo}", laneFont, Brushes.Black, new RectangleF(rect.X + 8, rect.Y, 116, rect.Height), centerFormat);
 
             var competitorA = new Rectangle(rect.X + 160, rect.Y + 18, 360, 92);
-            // The Lane 2 box is placed from the right edge: rect.Right is 1160, so it spans 640 to
-            // 1000.
-            var competitorB = new Rectangle(rect.Right - 520, rect.Y + 18, 360, 92);
+            // The Lane 2 box follows the VS box (614 to 700) with the same 14 px gap as the Lane 1
+            // box before it, so it spans 714 to 1074.
+            var competitorB = new Rectangle(rect.X + 634, rect.Y + 18, 360, 92);
             var vs = new Rectangle(rect.X + 534, rect.Y + 36, 86, 54);
 
             g.FillRectangle(laneBrush, competitorA);
@@ -257,10 +263,10 @@ internal static class QualificationPdfExporter
             return "";
         }
 
-        // A missing end or a same-day event prints a single date.
-        if (end == default || start.Date == end.Date)
+        // A missing start or end, or a same-day event, prints the single date that is set.
+        if (start == default || end == default || start.Date == end.Date)
         {
-            return start.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            return (start == default ? end : start).ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // Within one month the month is written once: "dd au dd.MM.yyyy".

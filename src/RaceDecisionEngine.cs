@@ -195,7 +195,7 @@ internal static class RaceDecisionEngine
             // rounding count as a tie and are left to a manual decision.
             if (Math.Abs(penalty1 - penalty2) < 0.0000001)
             {
-                return DoubleFault(fault1.Label, "DOUBLE BREAKOUT A EGALITE - DECISION MANUELLE");
+                return DoubleFault(fault1.Label, fault2.Label, "DOUBLE BREAKOUT A EGALITE - DECISION MANUELLE");
             }
 
             return penalty1 < penalty2
@@ -216,7 +216,7 @@ internal static class RaceDecisionEngine
             return Winner(1, "WIN - " + fault1.Label, fault2.Label);
         }
 
-        return DoubleFault(fault1.Label, "MEME FAUTE - ORDRE A CONFIRMER");
+        return DoubleFault(fault1.Label, fault2.Label, "MEME FAUTE - ORDRE A CONFIRMER");
     }
 
     private static int FirstFaultLane(LaneState lane1, LaneState lane2, FaultKind kind)
@@ -282,12 +282,12 @@ internal static class RaceDecisionEngine
         return delta.CompareTo(TimeSpan.Zero);
     }
 
-    private static RaceDecision DoubleFault(string status, string note)
+    private static RaceDecision DoubleFault(string status1, string status2, string note)
     {
         return new RaceDecision
         {
-            Lane1Status = status,
-            Lane2Status = status,
+            Lane1Status = status1,
+            Lane2Status = status2,
             Lane1Note = note,
             Lane2Note = note
         };

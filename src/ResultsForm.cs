@@ -355,7 +355,7 @@ internal sealed partial class ResultsForm : Form
             .OrderBy(x => x.Time!.Value).ThenBy(x => x.Result.Reaction ?? double.MaxValue)
             .FirstOrDefault();
         // The output shows the time and its run number, for example "10.532 (R3)".
-        return best == null ? "" : $"{best.Time!.Value:0.000} (R{best.Result.RunNo})";
+        return best == null ? "" : FormattableString.Invariant($"{best.Time!.Value:0.000} (R{best.Result.RunNo})");
     }
 
     private string FormatRunAttempt(RunResult? row, int runIndex)

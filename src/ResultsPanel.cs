@@ -16,6 +16,10 @@ internal sealed class ResultsPanel : Panel
     private string _finishLabel = "FIN";
     private TimeSpan? _clockOffset;
     private Image? _logo;
+    /// <summary>
+    /// The default logo is the panel's own; an image handed to SetLogo stays its caller's.
+    /// </summary>
+    private Image? _defaultLogo;
 
     public ResultsPanel()
     {
@@ -42,12 +46,14 @@ internal sealed class ResultsPanel : Panel
         var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "DefaultLogo.png");
         if (File.Exists(logoPath))
         {
-            _logo = new Bitmap(logoPath);
+            _logo = _defaultLogo = new Bitmap(logoPath);
         }
     }
     
     public void SetLogo(Image? image)
     {
+        _defaultLogo?.Dispose();
+        _defaultLogo = null;
         _logo = image;
         Invalidate();
     }

@@ -22,15 +22,21 @@ internal static class ResultsPdfExporter
 
     /// <summary>
     /// Pages are written first and disposed afterwards, because WriteImagePdf still encodes every
-    /// bitmap.
+    /// bitmap; a file that can't be written still releases them.
     /// </summary>
     public static void Export(string path, EventDocument eventDocument, string reportTitle, IReadOnlyList<string> columns, IReadOnlyList<Dictionary<string, string>> rows)
     {
         var pages = RenderPages(eventDocument, reportTitle, columns, rows);
-        WriteImagePdf(path, pages);
-        foreach (var page in pages)
+        try
         {
-            page.Dispose();
+            WriteImagePdf(path, pages);
+        }
+        finally
+        {
+            foreach (var page in pages)
+            {
+                page.Dispose();
+            }
         }
     }
 
@@ -88,11 +94,11 @@ internal static class ResultsPdfExporter
         using var reportTitleFont = new Font("Arial", 20, FontStyle.Bold);
         using var metaFont = new Font("Arial", 15, FontStyle.Regular);
 
-        y += MeasureWrappedHeight(g, EventTitle(eventDocument), mainFont, 1100);
+        y += MeasureDrawnHeight(g, EventTitle(eventDocument), mainFont, 92);
         y += 8;
-        y += MeasureWrappedHeight(g, reportTitle, reportTitleFont, 1100);
+        y += MeasureDrawnHeight(g, reportTitle, reportTitleFont, 62);
         y += 8;
-        y += MeasureWrappedHeight(g, ReportMeta(eventDocument), metaFont, 1100);
+        y += MeasureDrawnHeight(g, ReportMeta(eventDocument), metaFont, 68);
         y += 22;
 
         var footerTop = MeasureFooterTop(g, eventDocument);
@@ -498,9 +504,9 @@ internal static class ResultsPdfExporter
     }
 
     /// <summary>
-    /// A default value means the date is not set. A missing end date, or a start and end on the
-    /// same day, prints one date. The same month and year prints only the start day before "au" and
-    /// the full end date.
+    /// A default value means the date is not set. A missing start or end date, or a start and end on
+    /// the same day, prints the one date. The same month and year prints only the start day before
+    /// "au" and the full end date. Slashes stay slashes whatever the machine's culture.
     /// </summary>
     private static string FormatEventDates(DateTime start, DateTime end)
     {
@@ -509,17 +515,17 @@ internal static class ResultsPdfExporter
             return "";
         }
 
-        if (end == default || start.Date == end.Date)
+        if (start == default || end == default || start.Date == end.Date)
         {
-            return start.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            return (start == default ? end : start).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if (start.Month == end.Month && start.Year == end.Year)
         {
-            return $"{start:dd} au {end:dd/MM/yyyy}";
+            return FormattableString.Invariant($"{start:dd} au {end:dd/MM/yyyy}");
         }
 
-        return $"{start:dd/MM/yyyy} au {end:dd/MM/yyyy}";
+        return FormattableString.Invariant($"{start:dd/MM/yyyy} au {end:dd/MM/yyyy}");
     }
 
     /// <summary>
@@ -537,6 +543,15 @@ internal static class ResultsPdfExporter
         var drawRect = new RectangleF(rect.X, rect.Y, rect.Width, Math.Min(rect.Height, height + 4));
         g.DrawString(text, font, brush, drawRect, format);
         return (int)Math.Ceiling(drawRect.Height);
+    }
+
+    /// <summary>
+    /// The height DrawWrappedText takes for the same text in a 1100 px wide box of that height.
+    /// </summary>
+    private static int MeasureDrawnHeight(Graphics g, string text, Font font, int maxHeight)
+    {
+        var height = MeasureWrappedHeight(g, text, font, 1100);
+        return height == 0 ? 0 : Math.Min(maxHeight, height + 4);
     }
 
     private static int MeasureWrappedHeight(Graphics g, string text, Font font, int width)

@@ -79,10 +79,12 @@ internal sealed class RunsForm : Form
         AppTheme.Apply(this);
         UpdateGenerateHighlight(generate);
         // Adding or removing competitors or runs can change whether generation is suggested, so
-        // both lists drive the highlight. These handlers are attached to lists owned by MainForm
-        // and are never detached.
-        main.Competitors.ListChanged += (_, _) => UpdateGenerateHighlight(generate);
-        main.Runs.ListChanged += (_, _) => UpdateGenerateHighlight(generate);
+        // both lists drive the highlight. The lists are owned by MainForm, so the handler is
+        // detached when this window is disposed.
+        System.ComponentModel.ListChangedEventHandler listChanged = (_, _) => UpdateGenerateHighlight(generate);
+        main.Competitors.ListChanged += listChanged;
+        main.Runs.ListChanged += listChanged;
+        Disposed += (_, _) => { main.Competitors.ListChanged -= listChanged; main.Runs.ListChanged -= listChanged; };
         UiText.Apply(this);
     }
 
@@ -194,13 +196,14 @@ internal sealed class RunsForm : Form
     {
         var row1 = _resultsGrid.Rows[0];
         var row2 = _resultsGrid.Rows[1];
+        static string StatusOrOk(object? value) => Convert.ToString(value) is { } status && !string.IsNullOrWhiteSpace(status) ? status : "OK";
         _main.ApplyManualResults(
-            Convert.ToString(row1.Cells["Status"].Value) ?? "OK",
+            StatusOrOk(row1.Cells["Status"].Value),
             TryInt(Convert.ToString(row1.Cells["FaultOrder"].Value)),
             MainForm.TryDouble(Convert.ToString(row1.Cells["Reaction"].Value) ?? ""),
             MainForm.TryDouble(Convert.ToString(row1.Cells["Et18"].Value) ?? ""),
             MainForm.TryDouble(Convert.ToString(row1.Cells["Finish"].Value) ?? ""),
-            Convert.ToString(row2.Cells["Status"].Value) ?? "OK",
+            StatusOrOk(row2.Cells["Status"].Value),
             TryInt(Convert.ToString(row2.Cells["FaultOrder"].Value)),
             MainForm.TryDouble(Convert.ToString(row2.Cells["Reaction"].Value) ?? ""),
             MainForm.TryDouble(Convert.ToString(row2.Cells["Et18"].Value) ?? ""),

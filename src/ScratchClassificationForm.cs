@@ -33,6 +33,9 @@ internal sealed class ScratchClassificationForm : Form
         // The data source is set after ConfigureGrid, so binding fills the declared columns.
         _grid.DataSource = _rows;
         Controls.Add(_grid);
+        // Docking lays out the front control last, so the fill grid takes what the header and
+        // footer leave.
+        _grid.BringToFront();
 
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 66, Padding = new Padding(12), BackColor = AppTheme.Panel };
         var cancel = new Button { Text = "Annuler", DialogResult = DialogResult.Cancel, Size = new Size(120, 38), Anchor = AnchorStyles.Top | AnchorStyles.Right };

@@ -48,8 +48,9 @@ internal sealed class TimySearchForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Source", DataPropertyName = nameof(TimyDeviceCandidate.Source), Width = 90 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Etat", DataPropertyName = nameof(TimyDeviceCandidate.Status), Width = 190 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Identifiant Windows", DataPropertyName = nameof(TimyDeviceCandidate.InstanceId), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
-        // A double-click always assigns to slot 1; slot 2 needs its button.
-        _grid.CellDoubleClick += (_, _) => Assign(1);
+        // A double-click on a device row always assigns to slot 1; slot 2 needs its button. The
+        // header row (index -1) assigns nothing.
+        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Assign(1); };
 
         var buttons = new FlowLayoutPanel
         {

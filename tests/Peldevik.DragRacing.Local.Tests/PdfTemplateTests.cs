@@ -29,6 +29,25 @@ public sealed class PdfTemplateTests
     }
 
     [Fact]
+    public void ImageTurnedOffKeepsItsPathAndStaysOff()
+    {
+        Ui.NewDataFolder();
+        var template = new PdfPrintTemplate { HeaderBannerPath = "/tmp/ancien.png" };
+        CheckBox Enabled(Form form) => Ui.Get<CheckBox>(Ui.Get<GroupBox>(form, "_header"), "_enabled");
+        using (var form = new PdfTemplateForm(template, ["Classement", "Number"]))
+        {
+            // An old banner path alone still shows the image.
+            Assert.True(Enabled(form).Checked);
+            Enabled(form).Checked = false;
+            Ui.Call(form, "SetAllColumns", true);
+            Ui.Call(form, "SaveTemplate");
+        }
+        Assert.Equal("/tmp/ancien.png", template.HeaderImage.Path);
+        using var reopened = new PdfTemplateForm(template, ["Classement", "Number"]);
+        Assert.False(Enabled(reopened).Checked);
+    }
+
+    [Fact]
     public void EmptyColumnChoiceIsRefused()
     {
         Ui.NewDataFolder();

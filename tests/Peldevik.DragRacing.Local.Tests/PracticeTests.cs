@@ -57,14 +57,22 @@ public sealed class PracticeTests
                 if (et is not null) main.Results.Add(new RunResult { Number = number, Category = "Open", SessionMode = "Essais libres", AttemptNo = 1, Finish = et });
             }
 
-            // Ticking the driver without a time is refused; then Bob's row is left out.
+            // Ticking the driver without a time is refused; then Bob's row is left out. The grid
+            // sits below the header panel.
+            var gridBelowHeader = false;
+            bool Look(Form form)
+            {
+                gridBelowHeader = Ui.Get<DataGridView>(form, "_grid").Top >= form.Controls.OfType<Panel>().First().Bottom;
+                return true;
+            }
             var captions = Ui.Modal(
-                form => form is ScratchClassificationForm && Include(form, "12", true) && Ui.Press(form, "Appliquer"),
+                form => form is ScratchClassificationForm && Look(form) && Include(form, "12", true) && Ui.Press(form, "Appliquer"),
                 form => Ui.Press(form, "OK"),
                 form => form is ScratchClassificationForm && Include(form, "12", false) && Include(form, "9", false) && Ui.Press(form, "Appliquer"));
             main.ReviewScratchClassification();
             Assert.Equal(3, captions.Count);
             Assert.Equal("Reclassement scratch", captions[1]);
+            Assert.True(gridBelowHeader);
             Assert.Equal(["ET PRO A", "ET PRO A", "Open", "Open"], main.Competitors.Select(c => c.Category));
             Assert.Equal(9.0, main.Competitors[1].DialIn);
             Assert.Contains(main.ClassRules, r => r.Category == "ET PRO A" && r.RaceMode == "Index");

@@ -51,9 +51,11 @@ public sealed class RaceControlTests
 
             Ui.Get<Dictionary<string, TextBox>>(main, "_lane1Raw")["finish"].Text = "12:00:09.0000";
             (lane1.SixtyFootTime, lane1.ThreeThirtyFootTime, lane1.ThousandFootTime) = (TimeSpan.FromSeconds(1.3), TimeSpan.FromSeconds(3.4), TimeSpan.FromSeconds(6.1));
+            lane1.FaultOrder = 1;
             Ui.Call(main, "InvertLanePositions");
             Assert.Equal("Bob", lane1.Competitor!.Name);
             Assert.Equal("Alice", lane2.Competitor!.Name);
+            Assert.Equal((false, 0, true, 1), (lane1.IsStaged, lane1.FaultOrder, lane2.IsStaged, lane2.FaultOrder));
             Assert.Equal((TimeSpan.FromSeconds(1.3), TimeSpan.FromSeconds(3.4), TimeSpan.FromSeconds(6.1)), (lane2.SixtyFootTime, lane2.ThreeThirtyFootTime, lane2.ThousandFootTime));
             Assert.Null(lane1.SixtyFootTime);
             Assert.Equal("12:00:09.0000", Ui.Get<Dictionary<string, TextBox>>(main, "_lane2Raw")["finish"].Text);

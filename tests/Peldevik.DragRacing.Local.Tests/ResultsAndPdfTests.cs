@@ -41,6 +41,13 @@ public sealed class ResultsAndPdfTests
         var pdf = Encoding.ASCII.GetString(File.ReadAllBytes(path));
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("%%EOF", pdf);
+        // Rows per page come from the measured header, which must be the header as drawn.
+        using (var surface = new Bitmap(1240, 1754))
+        using (var graphics = Graphics.FromImage(surface))
+        {
+            object Layout(string step) => typeof(ResultsPdfExporter).GetMethod(step, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [graphics, document, "Scratch"])!;
+            Assert.Equal(Layout("MeasureLayout"), Layout("DrawHeader"));
+        }
 
         var alice = Draw(scratch.Rows[1].DataBoundItem, document);
         var bob = Draw(scratch.Rows[3].DataBoundItem, document);
@@ -62,6 +69,8 @@ public sealed class ResultsAndPdfTests
             Ui.Call(main, "ExportQualificationRunsPdf");
             Assert.StartsWith("%PDF", File.ReadAllText(path));
             Assert.True(Pages(path) >= 1);
+            // Right of the VS text, the first row shows its light fill, not the dark Lane 2 box.
+            using (var page = PageImage(path)) Assert.True(page.GetPixel(690, 390).R > 200);
 
             var bracket = Path.Combine(folder, "grille.pdf");
             main.Runs.Clear();
@@ -72,6 +81,15 @@ public sealed class ResultsAndPdfTests
             Ui.Call(runsForm, "ExportBracketPdf");
             Assert.Equal("PDF grille", captions[1]);
             Assert.Equal(1, Pages(bracket));
+
+            // 64 entrants: the 32 first-round cards stay in their slots, so the last one ends
+            // above the bottom of the grid.
+            main.Runs.Clear();
+            for (var i = 1; i <= 32; i++) main.Runs.Add(new RunPair { RunNo = i, Round = "Elim 64 - R1", Lane1 = new Competitor { Number = i.ToString() } });
+            var bracket64 = Path.Combine(folder, "grille64.pdf");
+            Ui.Modal(dialog => Ui.ChooseFile(dialog, bracket64), dialog => Ui.Press(dialog, "OK"));
+            Ui.Call(runsForm, "ExportBracketPdf");
+            using (var page = PageImage(bracket64)) Assert.True(page.GetPixel(280, 1195).R > 252);
         }
         finally
         {
@@ -81,6 +99,16 @@ public sealed class ResultsAndPdfTests
 
     private static int Pages(string path) =>
         System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(File.ReadAllBytes(path)), @"/Type\s*/Page[^s]").Count;
+
+    /// <summary>
+    /// The first page's picture: the JPEG stream the exporters write into the PDF.
+    /// </summary>
+    private static Bitmap PageImage(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var stream = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(bytes), @"/DCTDecode /Length (\d+) >> stream\n");
+        return new Bitmap(new MemoryStream(bytes, stream.Index + stream.Length, int.Parse(stream.Groups[1].Value)));
+    }
 
     private static bool Untick(Form form, string column)
     {

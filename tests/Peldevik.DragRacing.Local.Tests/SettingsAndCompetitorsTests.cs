@@ -106,9 +106,12 @@ public sealed class SettingsAndCompetitorsTests
         var index = rows.SelectMany(r => r).Distinct().Select((v, i) => (v, i)).ToDictionary(p => p.v, p => p.i);
         var sheetPart = workbook.AddNewPart<WorksheetPart>();
         var data = new SheetData();
-        // As Excel writes it: cells carry their reference and a blank cell is left out.
+        // As Excel writes it: cells carry their reference and a blank cell is left out. The header
+        // row is written as inline strings, as other writers do.
         foreach (var (values, row) in rows.Select((values, row) => (values, row + 1)))
-            data.Append(new Row(values.Select((v, column) => (v, column)).Where(c => c.v != "").Select(c => new Cell { CellReference = $"{(char)('A' + c.column)}{row}", DataType = CellValues.SharedString, CellValue = new CellValue(index[c.v].ToString()) })));
+            data.Append(new Row(values.Select((v, column) => (v, column)).Where(c => c.v != "").Select(c => row == 1
+                ? new Cell { CellReference = $"{(char)('A' + c.column)}{row}", DataType = CellValues.InlineString, InlineString = new InlineString(new Text(c.v)) }
+                : new Cell { CellReference = $"{(char)('A' + c.column)}{row}", DataType = CellValues.SharedString, CellValue = new CellValue(index[c.v].ToString()) })));
         sheetPart.Worksheet = new Worksheet(data);
         workbook.Workbook.AppendChild(new Sheets(new Sheet { Id = workbook.GetIdOfPart(sheetPart), SheetId = 1, Name = "Pilotes" }));
     }
