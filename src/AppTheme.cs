@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace Peldevik.DragRacing.Local;
 
 internal static class AppTheme

@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 namespace Peldevik.DragRacing.Local;
 /// <summary>
 /// Dialog that edits per-category racing rules directly in the main form's ClassRules list.

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.IO;
 
 namespace Peldevik.DragRacing.Local;
 

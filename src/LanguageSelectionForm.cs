@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
 namespace Peldevik.DragRacing.Local; internal sealed class LanguageSelectionForm:Form
 {private readonly ComboBox _language=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};
 public LanguageSelectionForm(){Text="Language / Langue";StartPosition=FormStartPosition.CenterScreen;Size=new Size(420,190);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;BackColor=Color.FromArgb(18,18,18);ForeColor=Color.White;

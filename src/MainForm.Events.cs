@@ -1,15 +1,9 @@
-using System.Data;
 using System.Globalization;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
-using System.Windows.Forms;
 using System.IO.Ports;
-using Peldevik.DragRacing.Local;
-using Microsoft.Win32;
-using System.Drawing;
 
 namespace Peldevik.DragRacing.Local;
 

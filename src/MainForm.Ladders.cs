@@ -1,19 +1,8 @@
 using System.Diagnostics;
-using System.ComponentModel;
-using System.Drawing.Printing;
 using System.Globalization;
-using System.IO.Ports;
 using System.Net.Http;
-using System.Net.Mail;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Windows.Forms;
 using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
-using Sheets = DocumentFormat.OpenXml.Spreadsheet;
-using Microsoft.Win32;
 
 namespace Peldevik.DragRacing.Local;
 

@@ -1,11 +1,6 @@
 using System.Diagnostics;
-using System.Drawing;
 using System.Globalization;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace Peldevik.DragRacing.Local;
 

@@ -1,16 +1,4 @@
-using System.ComponentModel;
-using System.Collections.Concurrent;
-using System.Drawing.Printing;
 using System.Globalization;
-using System.IO.Ports;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Windows.Forms;
-using DocumentFormat.OpenXml.Spreadsheet;
-using DocumentFormat.OpenXml.Packaging;
-using Microsoft.Win32;
 
 namespace Peldevik.DragRacing.Local;
 

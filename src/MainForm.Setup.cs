@@ -1,17 +1,6 @@
 using System.ComponentModel;
-using System.Data;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Linq;
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.Win32;
-using System.Drawing.Drawing2D;
 using System.IO.Ports;
 
 namespace Peldevik.DragRacing.Local;

@@ -1,11 +1,8 @@
 using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.Globalization;
 using System.IO.Ports;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Text.Json;
 
 namespace Peldevik.DragRacing.Local;
 

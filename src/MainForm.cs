@@ -1,15 +1,5 @@
-using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO;
 using System.IO.Ports;
 using System.ComponentModel;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Threading;
-using System.Windows.Forms;
 
 namespace Peldevik.DragRacing.Local;
 

@@ -1,5 +1,3 @@
-using WinFormsControl = System.Windows.Forms.Control;
-
 namespace Peldevik.DragRacing.Local;
 
 internal sealed partial class PdfTemplateForm : Form

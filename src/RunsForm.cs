@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace Peldevik.DragRacing.Local;
 
 internal sealed class RunsForm : Form

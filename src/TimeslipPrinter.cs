@@ -1,8 +1,5 @@
-using System.Drawing;
 using System.Drawing.Printing;
 using System.Globalization;
-using System.IO;
-using System.Windows.Forms;
 
 namespace Peldevik.DragRacing.Local;
 
