@@ -91,7 +91,7 @@ internal static class BracketPdfExporter {
             int boxH = Math.Min(slot, Math.Clamp(slot - 14, 58, 104));
             for (int i = 0; i < maxRuns; i++) {
                 // Centres the card in its slot, so its midpoint sits about slot/2 into the slot.
-                // The connector target in line 88 relies on this.
+                // The connector target below relies on this.
                 int y = gridRect.Y + 52 + i * slot + Math.Max(0, (slot - boxH) / 2);
                 var box = new Rectangle(x, y, columnWidth, boxH);
                 var run = i < runs.Count ? runs[i] : null;
@@ -208,35 +208,35 @@ internal static class BracketPdfExporter {
     /// </summary>
     private static void WriteImagePdf(string path, IReadOnlyList<Image> pages) {
         using var output = File.Create(path);
-        void write(string text) { byte[] b = Encoding.ASCII.GetBytes(text); output.Write(b, 0, b.Length); }
+        void Write(string text) { byte[] b = Encoding.ASCII.GetBytes(text); output.Write(b, 0, b.Length); }
         // Offsets are listed in write order, and xref entry k must be object k. Objects must
         // therefore be written in ascending number order.
         var offsets = new List<long>();
-        write("%PDF-1.4\n");
-        offsets.Add(output.Position); write("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n");
-        offsets.Add(output.Position); write($"2 0 obj << /Type /Pages /Kids [{string.Join(" ", Enumerable.Range(0, pages.Count).Select(i => $"{3 + i * 3} 0 R"))}] /Count {pages.Count} >> endobj\n");
+        Write("%PDF-1.4\n");
+        offsets.Add(output.Position); Write("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n");
+        offsets.Add(output.Position); Write($"2 0 obj << /Type /Pages /Kids [{string.Join(" ", Enumerable.Range(0, pages.Count).Select(i => $"{3 + i * 3} 0 R"))}] /Count {pages.Count} >> endobj\n");
         for (int i = 0; i < pages.Count; i++) {
             int pageObj = 3 + i * 3, contentObj = pageObj + 1, imgObj = pageObj + 2;
-            offsets.Add(output.Position); write($"{pageObj} 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 842 595] /Resources << /XObject << /Im0 {imgObj} 0 R >> >> /Contents {contentObj} 0 R >> endobj\n");
+            offsets.Add(output.Position); Write($"{pageObj} 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 842 595] /Resources << /XObject << /Im0 {imgObj} 0 R >> >> /Contents {contentObj} 0 R >> endobj\n");
             string content = "q 842 0 0 595 0 0 cm /Im0 Do Q";
             // The Length equals content.Length because the ASCII stream has one byte per
             // character.
-            offsets.Add(output.Position); write($"{contentObj} 0 obj << /Length {content.Length} >> stream\n{content}\nendstream endobj\n");
+            offsets.Add(output.Position); Write($"{contentObj} 0 obj << /Length {content.Length} >> stream\n{content}\nendstream endobj\n");
             using var ms = new MemoryStream();
             pages[i].Save(ms, ImageFormat.Jpeg);
             byte[] bytes = ms.ToArray();
             // Width and Height come from the page constants, so every page image must be PageWidth
             // by PageHeight. DCTDecode lets the JPEG bytes go in unchanged.
-            offsets.Add(output.Position); write($"{imgObj} 0 obj << /Type /XObject /Subtype /Image /Width {PageWidth} /Height {PageHeight} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {bytes.Length} >> stream\n");
-            output.Write(bytes, 0, bytes.Length); write("\nendstream endobj\n");
+            offsets.Add(output.Position); Write($"{imgObj} 0 obj << /Type /XObject /Subtype /Image /Width {PageWidth} /Height {PageHeight} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {bytes.Length} >> stream\n");
+            output.Write(bytes, 0, bytes.Length); Write("\nendstream endobj\n");
         }
         // startxref must give the byte offset of the "xref" keyword.
         long xref = output.Position;
         // Entry 0 is the head of the free list. Every xref entry is exactly 20 bytes, including
         // the space before the newline.
-        write($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
-        foreach (long off in offsets) write($"{off:0000000000} 00000 n \n");
-        write($"trailer << /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF");
+        Write($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
+        foreach (long off in offsets) Write($"{off:0000000000} 00000 n \n");
+        Write($"trailer << /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF");
     }
     private sealed record BracketColumn(int Round, string Title);
 }

@@ -442,7 +442,7 @@ internal static class ResultsPdfExporter
         var h = image.Height * ratio;
         var x = template.Alignment switch
         {
-            "Gauche" => (float)Margin,
+            "Gauche" => Margin,
             "Droite" => PageWidth - Margin - w,
             _ => Margin + ((maxWidth - w) / 2)
         };

@@ -157,7 +157,7 @@ internal static class TimyDeviceDetector
     private static string FirstNonEmpty(params string[] values) => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "Peripherique USB";
 }
 
-internal static partial class TimyParser
+internal static class TimyParser
 {
     public static bool TryParse(string line, out TimingImpulse impulse)
     {
@@ -165,10 +165,10 @@ internal static partial class TimyParser
         var text = line.Trim();
         // The channel-first form is tried before the time-first form; a line that matches neither
         // is rejected with the empty impulse already in the out value.
-        var match = ChannelBeforeTimeRegex().Match(text);
+        var match = ChannelBeforeTime.Match(text);
         if (!match.Success)
         {
-            match = TimeBeforeChannelRegex().Match(text);
+            match = TimeBeforeChannel.Match(text);
             if (!match.Success) return false;
         }
 
@@ -211,8 +211,6 @@ internal static partial class TimyParser
     /// after the channel.
     /// </summary>
     private static readonly Regex ChannelBeforeTime = new(@"(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$).*?(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-    private static Regex ChannelBeforeTimeRegex() => ChannelBeforeTime;
 
     private static readonly Regex TimeBeforeChannel = new(@"(?<time>\d{1,2}:\d{2}:\d{2}(?:[\.,]\d{1,4})?).*?(?<![A-Z0-9])(?<channel>c[0-8]M?)(?=\s|;|,|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-    private static Regex TimeBeforeChannelRegex() => TimeBeforeChannel;
 }
