@@ -78,9 +78,9 @@ internal static class EscPosTicketPrinter
         var lane2 = results.FirstOrDefault(result => result.Lane == 2);
         // The lane 1 printer is preferred. The lane 2 printer is used only when lane 1 has no IP,
         // and both lanes go on a single ticket either way.
-        var printer1 = !string.IsNullOrWhiteSpace(eventDocument.TicketPrinterLane1Ip);
-        var ip = printer1 ? eventDocument.TicketPrinterLane1Ip : eventDocument.TicketPrinterLane2Ip;
-        var port = printer1 ? eventDocument.TicketPrinterLane1Port : eventDocument.TicketPrinterLane2Port;
+        var useLane1Printer = !string.IsNullOrWhiteSpace(eventDocument.TicketPrinterLane1Ip);
+        var ip = useLane1Printer ? eventDocument.TicketPrinterLane1Ip : eventDocument.TicketPrinterLane2Ip;
+        var port = useLane1Printer ? eventDocument.TicketPrinterLane1Port : eventDocument.TicketPrinterLane2Port;
         if (string.IsNullOrWhiteSpace(ip))
         {
             MessageBox.Show(owner, "IP imprimante non configuree.", "Tickets thermiques", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -320,7 +320,7 @@ internal sealed partial class MainForm : Form
             && value >= TimeSpan.Zero && value < TimeSpan.FromDays(1);
     }
 
-    private static string F(double? value) => value.HasValue ? value.Value.ToString("0.000", CultureInfo.InvariantCulture) : "";
+    private static string FormatSecondsOrEmpty(double? value) => value.HasValue ? value.Value.ToString("0.000", CultureInfo.InvariantCulture) : "";
 
     /// <summary>
     /// Comma or dot as decimal separator; blank or not a number gives 0.

@@ -190,13 +190,13 @@ internal sealed partial class MainForm : Form
 
     private static void FillCalc(LaneState lane, Dictionary<string, TextBox> calc, double? speed)
     {
-        calc["reaction"].Text = F(lane.Reaction);
-        if (calc.ContainsKey("sixty")) calc["sixty"].Text = F(lane.Et60);
-        if (calc.ContainsKey("threeThirty")) calc["threeThirty"].Text = F(lane.Et330);
-        calc["eighth"].Text = F(lane.EtEighth);
-        if (calc.ContainsKey("thousand")) calc["thousand"].Text = F(lane.Et1000);
+        calc["reaction"].Text = FormatSecondsOrEmpty(lane.Reaction);
+        if (calc.ContainsKey("sixty")) calc["sixty"].Text = FormatSecondsOrEmpty(lane.Et60);
+        if (calc.ContainsKey("threeThirty")) calc["threeThirty"].Text = FormatSecondsOrEmpty(lane.Et330);
+        calc["eighth"].Text = FormatSecondsOrEmpty(lane.EtEighth);
+        if (calc.ContainsKey("thousand")) calc["thousand"].Text = FormatSecondsOrEmpty(lane.Et1000);
         calc["speed"].Text = speed.HasValue ? speed.Value.ToString("0.00", CultureInfo.InvariantCulture) : "";
-        calc["finish"].Text = F(lane.Finish);
+        calc["finish"].Text = FormatSecondsOrEmpty(lane.Finish);
     }
 
     private bool HasTimingInputConnected()
@@ -282,7 +282,7 @@ internal sealed partial class MainForm : Form
     {
         // The Timy clock offset is trusted only for 30 minutes after the last sync. After that the
         // plain PC time of day is used, and a warning is logged if a Timy is connected.
-        if (_timyClockOffset.HasValue && _lastTimySyncUtc.HasValue && (DateTime.UtcNow - _lastTimySyncUtc.Value).TotalMinutes <= 30)
+        if (_timyClockOffset.HasValue && _lastTimySyncUtc.HasValue && (DateTime.UtcNow - _lastTimySyncUtc.Value).TotalMinutes <= TimySyncFreshMinutes)
         {
             return CurrentTimingClock();
         }
@@ -389,12 +389,12 @@ internal sealed partial class MainForm : Form
         if (lane.Competitor == null) return null;
         var isLane1 = laneNo == 1;
         var status = isLane1 ? decision.Lane1Status : decision.Lane2Status;
-        var free = _freePracticeToggle.Checked;
+        var freePractice = _freePracticeToggle.Checked;
         return new RunResult
         {
             RunNo = _runNo,
-            AttemptNo = free ? NextPracticeAttemptNo(lane.Competitor.Number) : 0,
-            SessionMode = free ? "Essais libres" : _loadedRun?.Round ?? "Qualification",
+            AttemptNo = freePractice ? NextPracticeAttemptNo(lane.Competitor.Number) : 0,
+            SessionMode = freePractice ? "Essais libres" : _loadedRun?.Round ?? "Qualification",
             Lane = laneNo,
             Number = lane.Competitor.Number,
             Name = lane.Competitor.Name,

@@ -671,15 +671,10 @@ internal sealed partial class MainForm : Form
     {
         foreach (var key in a.Keys.ToList())
         {
-            var textA = a[key];
-            var textB = b[key];
             // Both texts are read before either box is written, so the swap does not overwrite one
             // value with the other. This assumes both dictionaries hold the same keys, because
             // b[key] throws for a key that only a has.
-            var aText = b[key].Text;
-            var bText = a[key].Text;
-            textA.Text = aText;
-            textB.Text = bText;
+            (a[key].Text, b[key].Text) = (b[key].Text, a[key].Text);
         }
     }
 

@@ -23,9 +23,9 @@ internal sealed partial class MainForm : Form
         {
             while (!token.IsCancellationRequested)
             {
-                bool r1ok = !needsLane1 || _lane1.IsStaged;
-                bool r2ok = !needsLane2 || _lane2.IsStaged;
-                if (r1ok && r2ok) break;
+                bool lane1Ready = !needsLane1 || _lane1.IsStaged;
+                bool lane2Ready = !needsLane2 || _lane2.IsStaged;
+                if (lane1Ready && lane2Ready) break;
                 // The timeout is measured from when the wait began, not per lane. On timeout
                 // nothing starts and the method returns.
                 if ((DateTime.UtcNow - startedAt).TotalSeconds >= (double)_autoStartTimeout.Value)
@@ -261,7 +261,7 @@ internal sealed partial class MainForm : Form
         if (Math.Abs(drift.TotalSeconds) < TimySyncWarningSeconds) return;
         // The drift warning shows at most once every five minutes; any smaller drift is ignored
         // without a log entry.
-        if ((DateTime.UtcNow - _lastTimySyncWarningUtc).TotalMinutes < 5) return;
+        if ((DateTime.UtcNow - _lastTimySyncWarningUtc).TotalMinutes < TimySyncWarningCooldownMinutes) return;
         _lastTimySyncWarningUtc = DateTime.UtcNow;
         AddLog("Alerte synchro Timy: ecart detecte " + FormatOffset(drift));
         // Answering Yes only arms the sync; the offset changes on the next Timy frame that carries

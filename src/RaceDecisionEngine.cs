@@ -73,23 +73,23 @@ internal static class RaceDecisionEngine
             var time1 = lane1.Reaction.Value + lane1.Finish.Value;
             var time2 = lane2.Reaction.Value + lane2.Finish.Value;
             var margin = Math.Abs(time1 - time2);
-            var lane1EarlierET = time1 <= time2;
+            var lane1First = time1 <= time2;
             // The win is a holeshot when the winner had the slower run but reacted sooner. For
             // example, reaction 0.010 with finish 10.05 beats reaction 0.050 with finish 10.02,
             // with totals of 10.060 against 10.070.
-            var earliestReactionDecidesMatchingTimes = lane1EarlierET
+            var holeshot = lane1First
                 ? lane1.Finish > lane2.Finish && lane1.Reaction < lane2.Reaction
                 : lane2.Finish > lane1.Finish && lane2.Reaction < lane1.Reaction;
-            return WithMetrics(lane1EarlierET
+            return WithMetrics(lane1First
                 ? Winner(
                     1,
-                    earliestReactionDecidesMatchingTimes ? "WIN HOLESHOT" : "WIN",
+                    holeshot ? "WIN HOLESHOT" : "WIN",
                     "LOSE",
                     margin)
                 : Winner(
                     2,
                     "LOSE",
-                    earliestReactionDecidesMatchingTimes ? "WIN HOLESHOT" : "WIN",
+                    holeshot ? "WIN HOLESHOT" : "WIN",
                     margin), l1Breakout, l2Breakout, l1Package, l2Package);
         }
 
@@ -103,8 +103,8 @@ internal static class RaceDecisionEngine
             Lane2Breakout = l2Breakout,
             Lane1Package = l1Package,
             Lane2Package = l2Package,
-            Lane1Note = Note(lane1, l1Breakout, l1Package),
-            Lane2Note = Note(lane2, l2Breakout, l2Package)
+            Lane1Note = Note(l1Breakout, l1Package),
+            Lane2Note = Note(l2Breakout, l2Package)
         };
     }
 
@@ -413,7 +413,7 @@ internal static class RaceDecisionEngine
             || Contains(status, "BREAKOUT");
     }
 
-    private static string Note(LaneState lane, bool breakout, double? package)
+    private static string Note(bool breakout, double? package)
     {
         var parts = new List<string>();
         if (breakout)
@@ -432,9 +432,7 @@ internal static class RaceDecisionEngine
 
     private static string AppendMetric(string? note, bool breakout, double? package)
     {
-        // An empty LaneState is passed because Note reads only the breakout flag and the package
-        // value.
-        var metric = Note(new LaneState(), breakout, package);
+        var metric = Note(breakout, package);
         if (string.IsNullOrWhiteSpace(note))
         {
             return metric;

@@ -63,15 +63,15 @@ internal sealed class TimySearchForm : Form
 
         var close = Button("Fermer");
         var refresh = Button("Actualiser");
-        var b2 = Button("Attribuer a Timy 2");
-        var b1 = Button("Attribuer a Timy 1");
+        var assignTimy2 = Button("Attribuer a Timy 2");
+        var assignTimy1 = Button("Attribuer a Timy 1");
         close.Click += (_, _) => Close();
         refresh.Click += (_, _) => RefreshDevices();
-        b1.Click += (_, _) => Assign(1);
-        b2.Click += (_, _) => Assign(2);
-        // With right-to-left flow the first control added sits rightmost, so the buttons read b1,
-        // b2, refresh, close from left to right.
-        buttons.Controls.AddRange([close, refresh, b2, b1]);
+        assignTimy1.Click += (_, _) => Assign(1);
+        assignTimy2.Click += (_, _) => Assign(2);
+        // With right-to-left flow the first control added sits rightmost, so the buttons read
+        // assignTimy1, assignTimy2, refresh, close from left to right.
+        buttons.Controls.AddRange([close, refresh, assignTimy2, assignTimy1]);
 
         // Fill must be added before the docked label and panel so those claim their edges first
         // and the grid takes the rest.
