@@ -19,6 +19,10 @@ internal static class Ui
     /// </summary>
     public static string NewDataFolder()
     {
+        // Under Mono, GDI+ can abort the process when the finalizer thread frees a font while this
+        // thread draws: what the last test left behind is finalized here, before this one draws.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         var folder = Path.Combine(Path.GetTempPath(), "drag-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
